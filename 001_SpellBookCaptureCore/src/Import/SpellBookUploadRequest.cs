@@ -1,0 +1,13 @@
+using System.Text.Json;
+using System.Text.Json.Nodes;
+using System.Text.Json.Serialization;
+
+namespace SpellBookCapture.Core.Import;
+
+/// <summary>
+/// Body is raw bytes, unlike the JSON string in SpellBookTransportRequest.
+/// </summary>
+public sealed record SpellBookUploadRequest(
+    Uri Url,
+    byte[] Body,
+    IReadOnlyDictionary<string, string> Headers);
