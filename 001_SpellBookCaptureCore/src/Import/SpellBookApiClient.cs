@@ -88,7 +88,7 @@ public sealed class SpellBookApiClient : ISpellBookApiClient
         var envelope = JsonSerializer.Deserialize<ImportResponse>(response.Body, JsonOptions);
         return new ImportResult(
             SessionId: sessionId,
-            Imported: envelope?.Imported ?? envelope?.Data?.Imported ?? 0);
+            ImportedCount: envelope?.Imported ?? envelope?.Data?.Imported ?? 0);
     }
 
     public async Task<ImportResult> ImportReviewedSessionAsync(
@@ -111,8 +111,8 @@ public sealed class SpellBookApiClient : ISpellBookApiClient
         var sessionId = await CreateSessionAsync(
             CreateScanSessionRequest.ForDesktopScan(
                 importRequest.WorkspaceId,
-                condition: importRequest.DefaultCondition,
-                acquisitionCost: importRequest.DefaultAcquisitionCost),
+                defaultCondition: importRequest.DefaultCondition,
+                defaultAcquisitionCost: importRequest.DefaultAcquisitionCost),
             cancellationToken);
         // ToDictionary throws if two uploads share an ItemId. Ids are matched case-sensitively.
         var evidenceByItemId = uploads.Uploads.ToDictionary(upload => upload.ItemId, StringComparer.Ordinal);

@@ -206,7 +206,7 @@ public sealed class ScryfallResolver : ICardResolver
             finish,
             score,
             IsArtSeries: card.Layout == "art_series",
-            ArtVariant: ArtSeriesVariant.Plain,
+            ArtSeriesVariant: ArtSeriesVariant.Plain,
             Usd: ParsePrice(card.Prices?.Usd),
             UsdFoil: ParsePrice(card.Prices?.UsdFoil),
             PhysicalToken: null,

@@ -140,7 +140,7 @@ public sealed class SpellBookCardResolver : ICardResolver
             finish,
             score,
             IsArtSeries: p.IsArtSeries ?? false,
-            ArtVariant: ParseVariant(p.ArtSeriesVariant),
+            ArtSeriesVariant: ParseVariant(p.ArtSeriesVariant),
             Usd: ParsePrice(p.PriceUsd),
             UsdFoil: ParsePrice(p.PriceUsdFoil),
             PhysicalToken: ToPhysicalToken(p.PhysicalToken),
