@@ -100,6 +100,7 @@ public sealed partial class ContinuousScanRowViewModel : ViewModelBase
     public string Finish => RawScanCsvExport.FinishValue(CardFinish);
     public double? EffectivePriceUsd => BestGuess?.EffectivePriceUsd;
     public string PriceLabel => EffectivePriceUsd is { } p ? Money(p) : "";
+    public bool HasPrice => EffectivePriceUsd is not null;
     /// <summary>
     /// A missing price is ranked as 0 for the tier, but PriceTierHelp stays empty in that case.
     /// </summary>
@@ -136,14 +137,14 @@ public sealed partial class ContinuousScanRowViewModel : ViewModelBase
 
     public string Confidence => State switch
     {
-        CardState.AutoHigh => "Auto",
+        CardState.AutoConfirmed => "Auto",
         CardState.Confirmed => "Confirmed",
         CardState.Reviewed => "Reviewed",
         CardState.NeedsReview => "Review",
-        CardState.Unrecognized => "No match",
-        CardState.AbnormalDirtyCard => "Two cards",
+        CardState.Unresolved => "No match",
+        CardState.MultiFeed => "Two cards",
         CardState.Skipped => "Skipped",
-        CardState.Captured or CardState.Identifying => "Scanning…",
+        CardState.Prepping or CardState.Recognizing => "Scanning…",
         _ => "",
     };
 
@@ -151,19 +152,19 @@ public sealed partial class ContinuousScanRowViewModel : ViewModelBase
     /// Cards still being captured or identified count as needing review. CanReview excludes them
     /// until identification settles.
     /// </summary>
-    public bool NeedsReview => State is CardState.Captured or CardState.Identifying or CardState.NeedsReview or CardState.Unrecognized or CardState.AbnormalDirtyCard;
+    public bool NeedsReview => State is CardState.Prepping or CardState.Recognizing or CardState.NeedsReview or CardState.Unresolved or CardState.MultiFeed;
     public bool IsRecognized => BestGuess is not null;
-    public bool CanReview => State is CardState.NeedsReview or CardState.Unrecognized or CardState.AbnormalDirtyCard;
-    public bool CanChangeMatch => IsRecognized && State is not (CardState.Captured or CardState.Identifying or CardState.Skipped);
+    public bool CanReview => State is CardState.NeedsReview or CardState.Unresolved or CardState.MultiFeed;
+    public bool CanChangeMatch => IsRecognized && State is not (CardState.Prepping or CardState.Recognizing or CardState.Skipped);
 
     /// <summary>
     /// Unrecognized, Skipped and any state not listed all map to Skipped.
     /// </summary>
     public static ScanStatus StatusFor(CardState state) => state switch
     {
-        CardState.AutoHigh => ScanStatus.AutoPlaced,
+        CardState.AutoConfirmed => ScanStatus.AutoPlaced,
         CardState.Confirmed or CardState.Reviewed => ScanStatus.Confirmed,
-        CardState.Captured or CardState.Identifying or CardState.NeedsReview or CardState.AbnormalDirtyCard => ScanStatus.NeedsCorrection,
+        CardState.Prepping or CardState.Recognizing or CardState.NeedsReview or CardState.MultiFeed => ScanStatus.NeedsCorrection,
         _ => ScanStatus.Skipped,
     };
 

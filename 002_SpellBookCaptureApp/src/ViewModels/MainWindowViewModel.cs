@@ -92,7 +92,7 @@ public partial class MainWindowViewModel : ViewModelBase
         AddConfirmedCard(new RawScanCard("sf-fungus", "Fungus Sliver", "TSP", "195", ScanFinish.Foil, "NM", 3.50, ScanStatus.Confirmed));
         AddConfirmedCard(new RawScanCard("sf-fresh", "Fresh Meat", "C14", "197", ScanFinish.Foil, "NM", 0.25, ScanStatus.Confirmed));
         // The same card with a different finish and condition is kept as a separate row.
-        AddConfirmedCard(new RawScanCard("sf-fresh", "Fresh Meat", "C14", "197", ScanFinish.NonFoil, "LP", null, ScanStatus.Confirmed));
+        AddConfirmedCard(new RawScanCard("sf-fresh", "Fresh Meat", "C14", "197", ScanFinish.Nonfoil, "LP", null, ScanStatus.Confirmed));
         AddConfirmedCard(new RawScanCard("sf-common", "For the Common Good", "BLB", "172", ScanFinish.Foil, "NM", 0.10, ScanStatus.Confirmed));
     }
 }

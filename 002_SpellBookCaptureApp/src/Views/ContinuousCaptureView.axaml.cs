@@ -1,4 +1,6 @@
 using Avalonia.Controls;
+using SpellBookCapture.App.Services;
+using SpellBookCapture.App.ViewModels;
 
 namespace SpellBookCapture.App.Views;
 
@@ -10,5 +12,16 @@ public partial class ContinuousCaptureView : Window
     public ContinuousCaptureView()
     {
         InitializeComponent();
+    }
+
+    /// <summary>
+    /// The window hands its own dispatcher, save dialog and shell functions to the view model it
+    /// creates over the composition root's services.
+    /// </summary>
+    public ContinuousCaptureView(CaptureServices services) : this()
+    {
+        var viewModel = new ContinuousCaptureViewModel(services, new AvaloniaUiDispatcher(), new StorageProviderSaveTarget(this), new WindowShell(this));
+        DataContext = viewModel;
+        Closed += (_, _) => viewModel.Dispose();
     }
 }

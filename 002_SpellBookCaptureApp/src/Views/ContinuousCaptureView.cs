@@ -65,6 +65,17 @@ public partial class ContinuousCaptureView : Window
             return file.Path.LocalPath;
         }
     }
+    private sealed class WindowShell(Window owner) : IWindowShell {
+        public async Task<string?> PickFolderAsync(string title) {
+            var folders = await owner.StorageProvider.OpenFolderPickerAsync(new global::Avalonia.Platform.Storage.FolderPickerOpenOptions { Title = title });
+            return folders.Count > 0 ? folders[0].Path.LocalPath : null;
+        }
+        public Task CopyTextAsync(string text) => owner.Clipboard?.SetTextAsync(text) ?? Task.CompletedTask;
+        public void Open(string target) {
+            try { global::System.Diagnostics.Process.Start(new global::System.Diagnostics.ProcessStartInfo(target) { UseShellExecute = true }); }
+            catch (global::System.ComponentModel.Win32Exception ex) { CaptureLog.Error("Could not open " + target, ex); }
+        }
+    }
     private static partial class CaptureLayout {
         public static IBrush CreateWhiteBrush() => new SolidColorBrush { Color = Color.FromUInt32(0xffffffff) };
         public static IBrush CreatePaleGrayBrush() => new SolidColorBrush { Color = Color.FromUInt32(0xfff3f5f9) };

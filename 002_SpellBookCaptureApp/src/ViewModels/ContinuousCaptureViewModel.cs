@@ -1,0 +1,399 @@
+using System.Collections.ObjectModel;
+using System.Globalization;
+using CommunityToolkit.Mvvm.ComponentModel;
+using CommunityToolkit.Mvvm.Input;
+using SpellBookCapture.App.Services;
+using SpellBookCapture.Core;
+using SpellBookCapture.Core.Import;
+using SpellBookCapture.Core.Recognizer;
+using SpellBookCapture.Core.Scanner;
+using SpellBookCapture.Core.Services;
+
+namespace SpellBookCapture.App.ViewModels;
+
+/// <summary>
+/// The continuous capture window: images that land in the scanner inbox become rows in the current
+/// bin, each routed by its <see cref="CardMachine"/>; the batch as a whole goes through
+/// <see cref="BatchMachine"/>. Confirmed cards are handed to the main window.
+/// </summary>
+public sealed partial class ContinuousCaptureViewModel : ViewModelBase, IDisposable
+{
+    public const string RicohDownloadsUrl = "https://www.pfu.ricoh.com/global/scanners/downloads/";
+
+    private const ScanFinish SessionFinish = ScanFinish.Nonfoil;
+
+    private readonly CaptureServices _services;
+    private readonly IUiDispatcher _ui;
+    private readonly ICsvSaveTarget _saveTarget;
+    private readonly IWindowShell _window;
+    private CaptureSettings _settings;
+    private BatchTransition _batch = BatchMachine.Initial();
+    private ScanInboxWatcher? _inbox;
+    private Timer? _readinessWatch;
+    private int _order;
+
+    public ContinuousCaptureViewModel(CaptureServices services, IUiDispatcher ui, ICsvSaveTarget saveTarget, IWindowShell window)
+    {
+        _services = services;
+        _ui = ui;
+        _saveTarget = saveTarget;
+        _window = window;
+        _settings = services.Settings;
+        _statusMessage = services.SettingsProblem ?? "Press Start, then scan into " + ScannerInboxFolder + ".";
+        Onboarding = new OnboardingViewModel(this, startActive: !_settings.OnboardingCompleted);
+        if (Onboarding.IsActive)
+        {
+            StartOnboardingReadinessWatch();
+        }
+
+        _ = Task.Run(CheckOcrAsync);
+    }
+
+    public ObservableCollection<ContinuousScanRowViewModel> Items { get; } = new();
+
+    public OnboardingViewModel Onboarding { get; }
+
+    [ObservableProperty] private string _statusMessage;
+
+    [ObservableProperty]
+    [NotifyPropertyChangedFor(nameof(HasSignedInEmail), nameof(SignedInLabel))]
+    private string? _signedInEmail;
+
+    [ObservableProperty] private bool _isSigningIn;
+    [ObservableProperty] private bool _ocrReady;
+    [ObservableProperty] private string _ocrHealthStatus = "Checking the OCR engine…";
+
+    /// <summary>Blank until a folder is chosen.</summary>
+    public string ParentFolder => _settings.WatchFolder ?? "";
+
+    public string RecommendedParentFolder
+    {
+        get
+        {
+            var pictures = Environment.GetFolderPath(Environment.SpecialFolder.MyPictures);
+            return Path.Combine(string.IsNullOrWhiteSpace(pictures) ? Environment.GetFolderPath(Environment.SpecialFolder.UserProfile) : pictures, "SpellBook Capture");
+        }
+    }
+
+    public string ScannerInboxFolder => !string.IsNullOrWhiteSpace(_settings.ScannerInboxFolder)
+        ? _settings.ScannerInboxFolder
+        : Path.Combine(string.IsNullOrWhiteSpace(ParentFolder) ? RecommendedParentFolder : ParentFolder, "Scanner Inbox");
+
+    public int ScannerInboxFileCount => ScanInboxWatcher.CountImages(ScannerInboxFolder);
+
+    public bool DriveScannerDirectly => _settings.DriveScannerDirectly;
+
+    public bool HasSignedInEmail => SignedInEmail is not null;
+
+    public bool HasAccount => _services.SignIn is not null;
+
+    public string SignedInLabel => HasSignedInEmail ? "Signed in as " + SignedInEmail : "Not signed in.";
+
+    public bool IsCapturing => _batch.State is BatchState.CapturingLive or BatchState.CapturingExporting;
+
+    public string BinLabel => _batch.Context.BinLabel;
+
+    private string BinFolder => Path.Combine(ParentFolder, BinLabel);
+
+    public void UseParentFolder(string path)
+    {
+        SaveSettings(_settings with { WatchFolder = path });
+        OnPropertyChanged(nameof(ParentFolder));
+        OnPropertyChanged(nameof(ScannerInboxFolder));
+        OnPropertyChanged(nameof(ScannerInboxFileCount));
+    }
+
+    public async Task ChangeFolderAsync()
+    {
+        if (await _window.PickFolderAsync("Choose where scans are saved") is { } folder)
+        {
+            UseParentFolder(folder);
+        }
+    }
+
+    public void MarkOnboardingCompleted() => SaveSettings(_settings with { OnboardingCompleted = true });
+
+    public async Task CopySetupChecklistAsync()
+    {
+        var resolution = ScanResolutions.FromDpi(_settings.ScanResolutionDpi);
+        await _window.CopyTextAsync(string.Join(Environment.NewLine,
+            "SpellBook Capture scanner setup",
+            "- Save scans to: " + ScannerInboxFolder,
+            "- Color mode: color",
+            $"- Resolution: {resolution.Label()} ({resolution.DisplayValue()})",
+            $"- Feed: {(_settings.DirectScanFeederMode ? "document feeder" : "flatbed")}, {(_settings.DuplexScanning ? "duplex" : "front side only")}"));
+        StatusMessage = "Scanner setup checklist copied to the clipboard.";
+    }
+
+    public void OpenRicohDownloads() => _window.Open(RicohDownloadsUrl);
+
+    public void OpenScannerInbox()
+    {
+        Directory.CreateDirectory(ScannerInboxFolder);
+        _window.Open(ScannerInboxFolder);
+    }
+
+    /// <summary>Re-reads the inbox count every couple of seconds while onboarding is shown.</summary>
+    public void StartOnboardingReadinessWatch()
+    {
+        _readinessWatch ??= new Timer(_ => _ui.InvokeAsync(() => OnPropertyChanged(nameof(ScannerInboxFileCount))), null, TimeSpan.Zero, TimeSpan.FromSeconds(2));
+    }
+
+    public void StopOnboardingReadinessWatch()
+    {
+        _readinessWatch?.Dispose();
+        _readinessWatch = null;
+    }
+
+    /// <summary>Opens the batch's current bin and takes every image that lands in the inbox. A second Start does nothing.</summary>
+    [RelayCommand]
+    public void Start()
+    {
+        if (IsCapturing)
+        {
+            return;
+        }
+
+        if (string.IsNullOrWhiteSpace(ParentFolder))
+        {
+            StatusMessage = "Choose a folder for your scans before starting.";
+            return;
+        }
+
+        // A reviewed batch is closed before a new capture loop opens.
+        if (Send(new StartContinuous()) is not BatchState.CapturingLive)
+        {
+            Send(new NewBatch());
+            Send(new StartContinuous());
+        }
+
+        Directory.CreateDirectory(BinFolder);
+        _inbox = new ScanInboxWatcher(ScannerInboxFolder, () => BinFolder, path => _ = IngestAsync(path));
+        StatusMessage = $"Capturing into {BinFolder}. Scans saved to {ScannerInboxFolder} appear here.";
+    }
+
+    [RelayCommand]
+    private async Task ScanAsync()
+    {
+        if (!IsCapturing)
+        {
+            StatusMessage = "Press Start before scanning.";
+            return;
+        }
+
+        var result = await _services.Scanner.ScanAsync(new ScanRequest(
+            BinFolder, ScanResolutions.FromDpi(_settings.ScanResolutionDpi), _settings.DuplexScanning, _settings.DirectScanFeederMode));
+        if (!result.Succeeded)
+        {
+            StatusMessage = result.Error ?? "The scan failed.";
+            return;
+        }
+
+        await Task.WhenAll(result.ImagePaths.Select(IngestAsync));
+    }
+
+    /// <summary>Adds the image as a row, then checks it for a multi-feed and recognises it off the UI thread.</summary>
+    internal async Task IngestAsync(string path)
+    {
+        ContinuousScanRowViewModel? row = null;
+        await _ui.InvokeAsync(() =>
+        {
+            row = new ContinuousScanRowViewModel(++_order, BinLabel, path,
+                CardMachine.Initial(new CardInput(ScanId: Path.GetFileName(path))), SessionFinish, _settings.DefaultCondition);
+            Items.Add(row);
+        });
+
+        var outcome = await Task.Run<CardEvent>(async () =>
+        {
+            if (MultiFeedDetector.LooksLikeMultiFeed(path))
+            {
+                return new DetectedMultiFeed();
+            }
+
+            try
+            {
+                return new Recognized((await _services.Recognizer.RecognizeAsync(new RecognitionRequest(path))).Candidates);
+            }
+            catch (Exception ex)
+            {
+                CaptureLog.Error("Recognition failed for " + path, ex);
+                return new Recognized([]);
+            }
+        });
+
+        await _ui.InvokeAsync(() =>
+        {
+            var state = row!.Apply(outcome);
+            Send(new LiveCardIngested(
+                ConfirmedDelta: state == CardState.AutoConfirmed ? 1 : 0,
+                NeedsReviewDelta: state == CardState.AutoConfirmed ? 0 : 1));
+            if (state == CardState.AutoConfirmed)
+            {
+                _services.CardConfirmed(row.Card);
+            }
+        });
+    }
+
+    [RelayCommand]
+    private void ConfirmItem(ContinuousScanRowViewModel row)
+    {
+        if ((row.Context.Chosen ?? row.Context.Candidates.FirstOrDefault()) is not { } guess)
+        {
+            StatusMessage = "Nothing to confirm: this scan has no match yet.";
+            return;
+        }
+
+        if (row.Apply(new Confirm(guess)) == CardState.Confirmed)
+        {
+            _services.CardConfirmed(row.Card);
+        }
+    }
+
+    [RelayCommand]
+    private void SkipItem(ContinuousScanRowViewModel row) => row.Apply(new Skip());
+
+    [RelayCommand]
+    private void ToggleFoil(ContinuousScanRowViewModel row) =>
+        row.Apply(new SetFinish(row.CardFinish == ScanFinish.Foil ? ScanFinish.Nonfoil : ScanFinish.Foil));
+
+    [RelayCommand]
+    private void ReviewItem(ContinuousScanRowViewModel row) => row.Apply(new Unconfirm());
+
+    [RelayCommand]
+    private async Task ExportCsvAsync()
+    {
+        var cards = Items.Where(row => row.Status != ScanStatus.Skipped).Select(row => row.Card).ToList();
+        Send(new ExportRawCsv());
+        var savedTo = await _saveTarget.SaveAsync(
+            RawScanCsvExport.SuggestedFilename(DateTime.Now.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture)),
+            RawScanCsvExport.Generate(cards, "en"));
+        Send(new ExportDone());
+        StatusMessage = savedTo is null ? "Export cancelled." : $"Exported {cards.Count} card(s) to {savedTo}";
+    }
+
+    [RelayCommand]
+    private Task SignInGoogleAsync() => SignInAsync(OAuthProvider.Google);
+
+    [RelayCommand]
+    private Task SignInEmailAsync() => SignInAsync(OAuthProvider.Code);
+
+    private async Task SignInAsync(OAuthProvider provider)
+    {
+        if (_services.SignIn is null)
+        {
+            return;
+        }
+
+        IsSigningIn = true;
+        try
+        {
+            var result = await _services.SignIn.SignInAsync(provider);
+            await _services.Tokens.WriteAccessTokenAsync(result.AccessToken);
+            SignedInEmail = result.Email;
+            StatusMessage = SignedInLabel;
+        }
+        catch (Exception ex)
+        {
+            CaptureLog.Error("Sign-in failed", ex);
+            StatusMessage = "Sign-in failed: " + ex.Message;
+        }
+        finally
+        {
+            IsSigningIn = false;
+        }
+    }
+
+    /// <summary>Stops the capture loop and imports the confirmed rows into the current bin.</summary>
+    [RelayCommand]
+    private async Task ImportAsync()
+    {
+        if (!HasSignedInEmail)
+        {
+            StatusMessage = "Sign in before importing scans.";
+            return;
+        }
+
+        StopCapture();
+        var confirmed = Items.Where(row => row.State is CardState.AutoConfirmed or CardState.Confirmed or CardState.Reviewed && !row.IsImported).ToList();
+        Send(new RollupChanged(Items.Count, confirmed.Count, Items.Count(row => row.NeedsReview)));
+        if (Send(new StartImport()) is not BatchState.Importing)
+        {
+            StatusMessage = "Nothing confirmed to import yet.";
+            return;
+        }
+
+        var session = new ReviewSession(confirmed.Select(row => new ReviewSessionItem(
+            ItemId: $"{row.Bin}-{row.Order}",
+            SourcePath: row.ImagePath,
+            OriginalName: row.ScanFile,
+            ScryfallId: row.Card.ScryfallId,
+            Name: row.Card.Name,
+            SetCode: row.Card.SetCode,
+            CollectorNumber: row.Card.CollectorNumber,
+            Finish: row.Finish,
+            Count: 1,
+            Confidence: row.Context.Chosen?.Score ?? 0,
+            AddedBy: ScanSessionSources.DesktopScan,
+            FrameRef: row.ImagePath,
+            NeedsReview: false)));
+        try
+        {
+            var result = await _services.Api.ImportReviewedSessionAsync(session,
+                new ImportRequest(BinLabel, _settings.DefaultCondition, _settings.DefaultAcquisitionCost, _settings.WorkspaceId));
+            Send(new ImportSucceeded(result.SessionId, Items.Count - confirmed.Count));
+            confirmed.ForEach(row => row.IsImported = true);
+            StatusMessage = $"Imported {result.ImportedCount} card(s) into {BinLabel}.";
+        }
+        catch (Exception ex) when (ex is SpellBookApiException or HttpRequestException)
+        {
+            Send(new ImportFailed());
+            StatusMessage = "Import failed: " + ex.Message;
+        }
+    }
+
+    private void StopCapture()
+    {
+        Send(new StopContinuous());
+        _inbox?.Dispose();
+        _inbox = null;
+    }
+
+    private BatchState Send(BatchEvent @event)
+    {
+        _batch = BatchMachine.Transition(_batch.State, _batch.Context, @event);
+        OnPropertyChanged(nameof(IsCapturing));
+        OnPropertyChanged(nameof(BinLabel));
+        return _batch.State;
+    }
+
+    private void SaveSettings(CaptureSettings settings)
+    {
+        _settings = settings;
+        _services.SettingsStore.Save(settings);
+    }
+
+    /// <summary>Tries the OCR engine once; its message is the readiness status when it can't start.</summary>
+    private async Task CheckOcrAsync()
+    {
+        string status;
+        var ready = false;
+        try
+        {
+            using var engine = _services.OcrEngineFactory();
+            (status, ready) = ("OCR ready.", true);
+        }
+        catch (Exception ex)
+        {
+            status = ex.Message;
+        }
+
+        await _ui.InvokeAsync(() => (OcrHealthStatus, OcrReady) = (status, ready));
+    }
+
+    public void Dispose()
+    {
+        StopOnboardingReadinessWatch();
+        _inbox?.Dispose();
+        Onboarding.Dispose();
+    }
+}

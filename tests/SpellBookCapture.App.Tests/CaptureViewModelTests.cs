@@ -1,0 +1,170 @@
+using SpellBookCapture.App.ViewModels;
+using SpellBookCapture.Core;
+using SpellBookCapture.Core.Import;
+
+namespace SpellBookCapture.App.Tests;
+
+public class CaptureViewModelTests
+{
+    [Fact]
+    public async Task InboxImagesMoveIntoTheBinAndAutoMatchesReachTheMainWindow()
+    {
+        var rig = new CaptureRig(_ => [CaptureRig.Card("bolt", 1.0)]);
+        rig.Capture.Start();
+        rig.Capture.Start();
+        Assert.True(rig.Capture.IsCapturing);
+
+        var scanned = rig.Image("0001.png");
+        File.Move(scanned, Path.Combine(rig.Capture.ScannerInboxFolder, "0001.png"));
+        await CaptureRig.Until(() => rig.Main.Rows.Count == 1);
+
+        var row = Assert.Single(rig.Capture.Items);
+        Assert.Equal((1, "E0001", CardState.AutoConfirmed), (row.Order, row.Bin, row.State));
+        Assert.Equal(Path.Combine(rig.Parent, "E0001", "0001.png"), row.ImagePath);
+        Assert.True(File.Exists(row.ImagePath));
+        Assert.Equal(0, rig.Capture.ScannerInboxFileCount);
+        Assert.Equal("Lightning Bolt", rig.Main.Rows[0].Name);
+    }
+
+    [Fact]
+    public async Task RowsRouteByRecognitionAndMultiFeed()
+    {
+        var rig = new CaptureRig(path => path.Contains("fails") ? throw new InvalidOperationException("engine died")
+            : [CaptureRig.Card("a", 0.95), CaptureRig.Card("b", 0.94, "Lightning Helix")]);
+        await rig.Capture.IngestAsync(rig.Image("close.png"));
+        await rig.Capture.IngestAsync(rig.Image("two.png", multiFeed: true));
+        await rig.Capture.IngestAsync(rig.Image("fails.png"));
+
+        Assert.Equal([CardState.NeedsReview, CardState.MultiFeed, CardState.Unresolved], rig.Capture.Items.Select(r => r.State));
+        Assert.Empty(rig.Main.Rows);
+
+        var notCapturing = new CaptureRig(_ => [], folderChosen: false);
+        notCapturing.Capture.Start();
+        Assert.False(notCapturing.Capture.IsCapturing);
+        Assert.Contains("Choose a folder", notCapturing.Capture.StatusMessage);
+    }
+
+    [Fact]
+    public async Task ReviewActionsRunThroughTheCardMachine()
+    {
+        var rig = new CaptureRig(_ => [CaptureRig.Card("a", 0.5), CaptureRig.Card("b", 0.4)]);
+        await rig.Capture.IngestAsync(rig.Image("1.png"));
+        await rig.Capture.IngestAsync(rig.Image("2.png"));
+        var (first, second) = (rig.Capture.Items[0], rig.Capture.Items[1]);
+
+        rig.Capture.ToggleFoilCommand.Execute(first);
+        Assert.Equal("foil", first.Finish);
+        rig.Capture.ConfirmItemCommand.Execute(first);
+        Assert.Equal(CardState.Confirmed, first.State);
+        Assert.Equal(ScanFinish.Foil, Assert.Single(rig.Main.Rows).Card.Finish);
+
+        rig.Capture.ReviewItemCommand.Execute(first);
+        Assert.Equal(CardState.NeedsReview, first.State);
+        rig.Capture.SkipItemCommand.Execute(second);
+        Assert.Equal(CardState.Skipped, second.State);
+
+        var empty = new CaptureRig(_ => []);
+        await empty.Capture.IngestAsync(empty.Image("3.png"));
+        empty.Capture.ConfirmItemCommand.Execute(empty.Capture.Items[0]);
+        Assert.Equal(CardState.Unresolved, empty.Capture.Items[0].State);
+    }
+
+    [Fact]
+    public async Task ExportHandsTheCsvOfUnskippedRowsToTheSaveDialog()
+    {
+        var rig = new CaptureRig(path => path.Contains("skip") ? [CaptureRig.Card("x", 0.5, "Shock")] : [CaptureRig.Card("bolt", 1.0)]);
+        await rig.Capture.IngestAsync(rig.Image("keep.png"));
+        await rig.Capture.IngestAsync(rig.Image("skip.png"));
+        rig.Capture.SkipItemCommand.Execute(rig.Capture.Items[1]);
+
+        await rig.Capture.ExportCsvCommand.ExecuteAsync(null);
+
+        var (name, content) = Assert.Single(rig.SaveTarget.Saved);
+        Assert.EndsWith(".csv", name);
+        Assert.Equal(RawScanCsvExport.Generate([rig.Capture.Items[0].Card], "en"), content);
+        Assert.DoesNotContain("Shock", content);
+        Assert.Contains("/exports/scan.csv", rig.Capture.StatusMessage);
+    }
+
+    [Fact]
+    public async Task SignInStoresTheTokenAndShowsWhoSignedIn()
+    {
+        var rig = new CaptureRig(_ => []);
+        await rig.Capture.SignInGoogleCommand.ExecuteAsync(null);
+        Assert.Equal("Signed in as reader@example.test", rig.Capture.SignedInLabel);
+        Assert.Equal("token-Google", await rig.Tokens.ReadAccessTokenAsync());
+        Assert.False(rig.Capture.IsSigningIn);
+
+        var refused = new CaptureRig(_ => [], signIn: new FakeSignIn(new OAuthSignInException("code expired")));
+        await refused.Capture.SignInEmailCommand.ExecuteAsync(null);
+        Assert.False(refused.Capture.HasSignedInEmail);
+        Assert.Contains("code expired", refused.Capture.StatusMessage);
+    }
+
+    [Fact]
+    public async Task ImportNeedsASignInAndAConfirmedRow()
+    {
+        var rig = new CaptureRig(path => path.Contains("auto") ? [CaptureRig.Card("bolt", 1.0)] : [CaptureRig.Card("a", 0.5)]);
+        rig.Capture.Start();
+        await rig.Capture.IngestAsync(rig.Image("review.png"));
+        await rig.Capture.ImportCommand.ExecuteAsync(null);
+        Assert.Contains("Sign in", rig.Capture.StatusMessage);
+
+        await rig.Capture.SignInGoogleCommand.ExecuteAsync(null);
+        await rig.Capture.ImportCommand.ExecuteAsync(null);
+        Assert.Contains("Nothing confirmed", rig.Capture.StatusMessage);
+        Assert.Empty(rig.Api.Imports);
+
+        await rig.Capture.IngestAsync(rig.Image("auto.png"));
+        await rig.Capture.ImportCommand.ExecuteAsync(null);
+        var (session, request) = Assert.Single(rig.Api.Imports);
+        var item = Assert.Single(session.Items);
+        Assert.Equal(("bolt", 1.0, ScanSessionSources.DesktopScan, 1), (item.ScryfallId, item.Confidence, item.AddedBy, item.Count));
+        Assert.Equal(rig.Capture.Items[1].ImagePath, item.SourcePath);
+        Assert.Equal(("E0001", "NM"), (request.Location, request.DefaultCondition));
+        Assert.Equal([false, true], rig.Capture.Items.Select(r => r.IsImported));
+        Assert.Contains("Imported 1", rig.Capture.StatusMessage);
+
+        rig.Api.Failure = new SpellBookApiException("not_reviewing", "Session is not reviewing.");
+        rig.Capture.ConfirmItemCommand.Execute(rig.Capture.Items[0]);
+        await rig.Capture.ImportCommand.ExecuteAsync(null);
+        Assert.Contains("Session is not reviewing.", rig.Capture.StatusMessage);
+    }
+
+    [Fact]
+    public async Task DirectScanWithoutADriverShowsItsMessage()
+    {
+        var rig = new CaptureRig(_ => []);
+        rig.Capture.Start();
+        await rig.Capture.ScanCommand.ExecuteAsync(null);
+        Assert.Contains("No scanner driver", rig.Capture.StatusMessage);
+        Assert.Empty(rig.Capture.Items);
+    }
+
+    [Fact]
+    public async Task OnboardingCountsStepsAndStartsCapturing()
+    {
+        var rig = new CaptureRig(_ => [], folderChosen: false, onboardingDone: false);
+        var onboarding = rig.Capture.Onboarding;
+        Assert.True(onboarding.IsActive);
+        Assert.Equal("0 of 3 ready", onboarding.ProgressLabel);
+        Assert.False(onboarding.StartCapturingCommand.CanExecute(null));
+
+        await onboarding.ChooseFolderCommand.ExecuteAsync(null);
+        onboarding.SkipAccountCommand.Execute(null);
+        Assert.Equal(2, onboarding.CompletedStepCount);
+        await onboarding.CopyScannerSetupCommand.ExecuteAsync(null);
+        Assert.Contains(rig.Capture.ScannerInboxFolder, Assert.Single(rig.Shell.Copied));
+        Assert.Contains("400 dpi", rig.Shell.Copied[0]);
+
+        onboarding.StartCapturingCommand.Execute(null);
+        Assert.False(onboarding.IsActive);
+        Assert.True(rig.Capture.IsCapturing);
+        var saved = new CaptureSettingsStore(Path.Combine(rig.Parent, "settings.json")).Load()!;
+        Assert.Equal((rig.Parent, true), (saved.WatchFolder, saved.OnboardingCompleted));
+
+        onboarding.ReopenCommand.Execute(null);
+        Assert.True(onboarding.IsActive);
+        Assert.Equal("No OCR engine in this test.", onboarding.OcrStepStatus);
+    }
+}
