@@ -115,13 +115,16 @@ public static class CardServiceServer
         var query = ManualSearchQueryParser.Parse(string.Join(' ', words.Where(w => !w.Contains(':'))));
         if (query is null) return [];
         return printings.Where(p =>
-                p.Name.Contains(query.Name, StringComparison.OrdinalIgnoreCase)
+                Letters(p.Name).Contains(Letters(query.Name), StringComparison.Ordinal)
                 && (query.SetCode is null || string.Equals(p.SetCode, query.SetCode, StringComparison.OrdinalIgnoreCase))
                 && (query.CollectorNumber is null || SameNumber(p.CollectorNumber, query.CollectorNumber))
                 && (!token || p.IsToken)
                 && (!artSeries || p.IsArtSeries == true))
             .ToList();
     }
+
+    /// <summary>Case, spaces and punctuation (an OCR'd border bar, say) don't count in name matching.</summary>
+    private static string Letters(string text) => new(text.Where(char.IsLetterOrDigit).Select(char.ToLowerInvariant).ToArray());
 
     private static bool SameNumber(string? a, string b) =>
         a is not null && AttributionParser.NormalizeCollectorNumber(a) == AttributionParser.NormalizeCollectorNumber(b);

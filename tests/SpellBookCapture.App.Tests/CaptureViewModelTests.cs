@@ -165,6 +165,7 @@ public class CaptureViewModelTests
 
         onboarding.ReopenCommand.Execute(null);
         Assert.True(onboarding.IsActive);
-        Assert.Equal("No OCR engine in this test.", onboarding.OcrStepStatus);
+        await CaptureRig.Until(() => onboarding.OcrStepStatus == "No OCR engine in this test.");
+        Assert.False(onboarding.OcrReady);
     }
 }
