@@ -42,7 +42,8 @@ public class AppPartsTests
         Assert.Contains("require the installed app", result.Message);
     }
 
-    [Fact]
+    /// <summary>On the UI thread: the tier brushes are Avalonia objects.</summary>
+    [Avalonia.Headless.XUnit.AvaloniaFact]
     public void PriceTierBoundsBelongToTheHigherTier()
     {
         Assert.Equal([PriceTier.Bulk, PriceTier.Bulk, PriceTier.Low, PriceTier.Low, PriceTier.Nice, PriceTier.Great, PriceTier.Chase],
