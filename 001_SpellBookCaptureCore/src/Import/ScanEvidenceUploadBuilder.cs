@@ -45,7 +45,7 @@ public static class ScanEvidenceUploadBuilder
             await image.SaveAsJpegAsync(jpeg, cancellationToken);
             return new ScanEvidenceImageRender(jpeg.ToArray(), "full-jpeg");
         }
-        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or ImageFormatException or UnknownImageFormatException)
+        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or ImageFormatException)
         {
             return null;
         }

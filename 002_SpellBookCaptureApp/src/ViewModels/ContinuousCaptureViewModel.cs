@@ -64,7 +64,7 @@ public sealed partial class ContinuousCaptureViewModel : ViewModelBase, IDisposa
     [ObservableProperty] private string _ocrHealthStatus = "Checking the OCR engine…";
 
     /// <summary>Blank until a folder is chosen.</summary>
-    public string ParentFolder => _settings.WatchFolder ?? "";
+    public string ParentFolder => _settings.WatchFolder;
 
     public string RecommendedParentFolder
     {
