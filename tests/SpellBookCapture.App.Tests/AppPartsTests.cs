@@ -30,6 +30,23 @@ public class AppPartsTests
     }
 
     [Fact]
+    public void SettingsThatFailValidationAreReportedAndDefaultsUsed()
+    {
+        var path = Path.Combine(Directory.CreateTempSubdirectory().FullName, "settings.json");
+        var fresh = CaptureServices.Create(_ => { }, path);
+        Assert.Null(fresh.SettingsProblem);
+        Assert.Equal(("", false), (fresh.Settings.WatchFolder, fresh.Settings.OnboardingCompleted));
+
+        File.WriteAllText(path, """{"ApiBaseUrl":"ftp://cards","WatchFolder":"/scans"}""");
+        var invalid = CaptureServices.Create(_ => { }, path);
+        Assert.Contains("ApiBaseUrl must be an absolute HTTP or HTTPS URL.", invalid.SettingsProblem);
+        Assert.Equal((CaptureServices.PlaceholderApiBaseUrl, ""), (invalid.Settings.ApiBaseUrl, invalid.Settings.WatchFolder));
+
+        new Core.Import.CaptureSettingsStore(path).Save(new Core.Import.CaptureSettings("http://127.0.0.1:1", "/scans"));
+        Assert.Equal("/scans", CaptureServices.Create(_ => { }, path).Settings.WatchFolder);
+    }
+
+    [Fact]
     public async Task DevBuildCannotSelfUpdate()
     {
         // As the program's Main does before anything else.
