@@ -322,20 +322,7 @@ public sealed partial class ContinuousCaptureViewModel : ViewModelBase, IDisposa
             return;
         }
 
-        var session = new ReviewSession(confirmed.Select(row => new ReviewSessionItem(
-            ItemId: $"{row.Bin}-{row.Order}",
-            SourcePath: row.ImagePath,
-            OriginalName: row.ScanFile,
-            ScryfallId: row.Card.ScryfallId,
-            Name: row.Card.Name,
-            SetCode: row.Card.SetCode,
-            CollectorNumber: row.Card.CollectorNumber,
-            Finish: row.Finish,
-            Count: 1,
-            Confidence: row.Context.Chosen?.Score ?? 0,
-            AddedBy: ScanSessionSources.DesktopScan,
-            FrameRef: row.ImagePath,
-            NeedsReview: false)));
+        var session = new ReviewSession(confirmed.Select(ToReviewSessionItem));
         try
         {
             var result = await _services.Api.ImportReviewedSessionAsync(session,
@@ -349,6 +336,25 @@ public sealed partial class ContinuousCaptureViewModel : ViewModelBase, IDisposa
             Send(new ImportFailed());
             StatusMessage = "Import failed: " + ex.Message;
         }
+    }
+
+    private static ReviewSessionItem ToReviewSessionItem(ContinuousScanRowViewModel row)
+    {
+        var card = row.Card;
+        return new ReviewSessionItem(
+            ItemId: $"{row.Bin}-{row.Order}",
+            SourcePath: row.ImagePath,
+            OriginalName: row.ScanFile,
+            ScryfallId: card.ScryfallId,
+            Name: card.Name,
+            SetCode: card.SetCode,
+            CollectorNumber: card.CollectorNumber,
+            Finish: row.Finish,
+            Count: 1,
+            Confidence: row.Context.Chosen?.Score ?? 0,
+            AddedBy: ScanSessionSources.DesktopScan,
+            FrameRef: row.ImagePath,
+            NeedsReview: false);
     }
 
     private void StopCapture()
@@ -375,16 +381,14 @@ public sealed partial class ContinuousCaptureViewModel : ViewModelBase, IDisposa
     /// <summary>Tries the OCR engine once; its message is the readiness status when it can't start.</summary>
     private async Task CheckOcrAsync()
     {
-        string status;
-        var ready = false;
+        var (status, ready) = ("OCR ready.", true);
         try
         {
             using var engine = _services.OcrEngineFactory();
-            (status, ready) = ("OCR ready.", true);
         }
         catch (Exception ex)
         {
-            status = ex.Message;
+            (status, ready) = (ex.Message, false);
         }
 
         await _ui.InvokeAsync(() => (OcrHealthStatus, OcrReady) = (status, ready));
