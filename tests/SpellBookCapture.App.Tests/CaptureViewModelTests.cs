@@ -70,6 +70,25 @@ public class CaptureViewModelTests
     }
 
     [Fact]
+    public async Task TheMainWindowListsEachRowConfirmedNowOnce()
+    {
+        var rig = new CaptureRig(_ => [CaptureRig.Card("bolt", 1.0)]);
+        await rig.Capture.IngestAsync(rig.Image("auto.png"));
+        var row = rig.Capture.Items[0];
+        rig.Capture.ReviewItemCommand.Execute(row);
+        Assert.Empty(rig.Main.Rows);
+        Assert.StartsWith("No cards yet", rig.Main.StatusMessage);
+
+        rig.Capture.ToggleFoilCommand.Execute(row);
+        rig.Capture.ConfirmItemCommand.Execute(row);
+        Assert.Equal((1, ScanFinish.Foil), (rig.Main.Rows.Single().Order, rig.Main.Rows[0].Card.Finish));
+
+        rig.Capture.ReviewItemCommand.Execute(row);
+        rig.Capture.SkipItemCommand.Execute(row);
+        Assert.Empty(rig.Main.Rows);
+    }
+
+    [Fact]
     public async Task ExportHandsTheCsvOfUnskippedRowsToTheSaveDialog()
     {
         var rig = new CaptureRig(path => path.Contains("skip") ? [CaptureRig.Card("x", 0.5, "Shock")] : [CaptureRig.Card("bolt", 1.0)]);

@@ -80,7 +80,7 @@ internal sealed class CaptureRig
         var services = new CaptureServices(
             new CaptureSettingsStore(Path.Combine(Parent, "settings.json")), settings, new FakeRecognizer(recognize),
             () => throw new InvalidOperationException("No OCR engine in this test."), Api, Tokens, signIn ?? new FakeSignIn(),
-            new NoHardwareScannerDriver(), Main.AddConfirmedCard);
+            new NoHardwareScannerDriver(), cards => App.ShowConfirmed(Main, cards));
         Capture = new ContinuousCaptureViewModel(services, new InlineUiDispatcher(), SaveTarget, Shell);
     }
 

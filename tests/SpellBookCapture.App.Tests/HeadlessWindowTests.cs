@@ -25,7 +25,8 @@ public class HeadlessWindowTests
         var settingsPath = Path.Combine(folder, "settings.json");
         new CaptureSettingsStore(settingsPath).Save(new CaptureSettings("http://127.0.0.1:1", folder));
 
-        var main = App.ShowWindows(settingsPath);
+        var main = App.CreateWindows(settingsPath);
+        main.Show();
 
         var capture = Assert.IsType<ContinuousCaptureView>(Assert.Single(main.OwnedWindows));
         var viewModel = Assert.IsType<ContinuousCaptureViewModel>(capture.DataContext);

@@ -9,7 +9,8 @@ namespace SpellBookCapture.App.Services;
 
 /// <summary>
 /// What the composition root hands the capture window: the settings and their store, and the services
-/// the capture pipeline runs through. CardConfirmed is the seam into the main window's rows.
+/// the capture pipeline runs through. ConfirmedCardsChanged, handed the cards confirmed now, is the seam
+/// into the main window's rows.
 /// </summary>
 public sealed record CaptureServices(
     CaptureSettingsStore SettingsStore,
@@ -20,7 +21,7 @@ public sealed record CaptureServices(
     IAuthTokenStore Tokens,
     IOAuthSignInService? SignIn,
     IScannerDriver Scanner,
-    Action<RawScanCard> CardConfirmed,
+    Action<IReadOnlyList<RawScanCard>> ConfirmedCardsChanged,
     string? SettingsProblem = null)
 {
     /// <summary>The service's address is not known here, so a fresh install points at a placeholder.</summary>
@@ -33,7 +34,7 @@ public sealed record CaptureServices(
     /// Loads the settings (defaults when there is no file; defaults and a reported problem when they
     /// fail validation) and builds the services on them.
     /// </summary>
-    public static CaptureServices Create(Action<RawScanCard> cardConfirmed, string? settingsPath = null)
+    public static CaptureServices Create(Action<IReadOnlyList<RawScanCard>> confirmedCardsChanged, string? settingsPath = null)
     {
         var store = new CaptureSettingsStore(settingsPath ?? DefaultSettingsPath);
         var settings = new CaptureSettings(PlaceholderApiBaseUrl, "");
@@ -62,7 +63,7 @@ public sealed record CaptureServices(
             tokens,
             new StandInOAuthSignInService(),
             new NoHardwareScannerDriver(),
-            cardConfirmed,
+            confirmedCardsChanged,
             problem);
     }
 }

@@ -31,6 +31,7 @@ public sealed partial class ContinuousCaptureViewModel : ViewModelBase, IDisposa
     private ScanInboxWatcher? _inbox;
     private Timer? _readinessWatch;
     private int _order;
+    private List<RawScanCard> _handedOver = [];
 
     public ContinuousCaptureViewModel(CaptureServices services, IUiDispatcher ui, ICsvSaveTarget saveTarget, IWindowShell window)
     {
@@ -223,14 +224,10 @@ public sealed partial class ContinuousCaptureViewModel : ViewModelBase, IDisposa
 
         await _ui.InvokeAsync(() =>
         {
-            var state = row!.Apply(outcome);
+            var state = Apply(row!, outcome);
             Send(new LiveCardIngested(
                 ConfirmedDelta: state == CardState.AutoConfirmed ? 1 : 0,
                 NeedsReviewDelta: state == CardState.AutoConfirmed ? 0 : 1));
-            if (state == CardState.AutoConfirmed)
-            {
-                _services.CardConfirmed(row.Card);
-            }
         });
     }
 
@@ -243,21 +240,39 @@ public sealed partial class ContinuousCaptureViewModel : ViewModelBase, IDisposa
             return;
         }
 
-        if (row.Apply(new Confirm(guess)) == CardState.Confirmed)
-        {
-            _services.CardConfirmed(row.Card);
-        }
+        Apply(row, new Confirm(guess));
     }
 
     [RelayCommand]
-    private void SkipItem(ContinuousScanRowViewModel row) => row.Apply(new Skip());
+    private void SkipItem(ContinuousScanRowViewModel row) => Apply(row, new Skip());
 
     [RelayCommand]
     private void ToggleFoil(ContinuousScanRowViewModel row) =>
-        row.Apply(new SetFinish(row.CardFinish == ScanFinish.Foil ? ScanFinish.Nonfoil : ScanFinish.Foil));
+        Apply(row, new SetFinish(row.CardFinish == ScanFinish.Foil ? ScanFinish.Nonfoil : ScanFinish.Foil));
 
     [RelayCommand]
-    private void ReviewItem(ContinuousScanRowViewModel row) => row.Apply(new Unconfirm());
+    private void ReviewItem(ContinuousScanRowViewModel row) => Apply(row, new Unconfirm());
+
+    /// <summary>The rows with a confirmed printing: auto-matched, confirmed or reviewed.</summary>
+    private IEnumerable<ContinuousScanRowViewModel> ConfirmedRows =>
+        Items.Where(row => row.State is CardState.AutoConfirmed or CardState.Confirmed or CardState.Reviewed);
+
+    /// <summary>
+    /// Routes the event through the row's card machine, then hands the cards confirmed now to the main
+    /// window whenever they changed.
+    /// </summary>
+    private CardState Apply(ContinuousScanRowViewModel row, CardEvent @event)
+    {
+        var state = row.Apply(@event);
+        var confirmed = ConfirmedRows.Select(r => r.Card).ToList();
+        if (!confirmed.SequenceEqual(_handedOver))
+        {
+            _handedOver = confirmed;
+            _services.ConfirmedCardsChanged(confirmed);
+        }
+
+        return state;
+    }
 
     [RelayCommand]
     private async Task ExportCsvAsync()
@@ -314,7 +329,7 @@ public sealed partial class ContinuousCaptureViewModel : ViewModelBase, IDisposa
         }
 
         StopCapture();
-        var confirmed = Items.Where(row => row.State is CardState.AutoConfirmed or CardState.Confirmed or CardState.Reviewed && !row.IsImported).ToList();
+        var confirmed = ConfirmedRows.Where(row => !row.IsImported).ToList();
         Send(new RollupChanged(Items.Count, confirmed.Count, Items.Count(row => row.NeedsReview)));
         if (Send(new StartImport()) is not BatchState.Importing)
         {

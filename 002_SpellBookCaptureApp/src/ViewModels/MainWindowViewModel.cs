@@ -41,6 +41,7 @@ public partial class MainWindowViewModel : ViewModelBase
         }
         Rows.CollectionChanged += (_, _) =>
         {
+            UpdateStatus();
             OnPropertyChanged(nameof(CanExport));
             ExportCsvCommand.NotifyCanExecuteChanged();
         };
