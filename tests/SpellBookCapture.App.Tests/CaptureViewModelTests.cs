@@ -14,8 +14,7 @@ public class CaptureViewModelTests
         rig.Capture.Start();
         Assert.True(rig.Capture.IsCapturing);
 
-        var scanned = rig.Image("0001.png");
-        File.Move(scanned, Path.Combine(rig.Capture.ScannerInboxFolder, "0001.png"));
+        rig.Drop("0001.png");
         await CaptureRig.Until(() => rig.Main.Rows.Count == 1);
 
         var row = Assert.Single(rig.Capture.Items);
@@ -24,6 +23,44 @@ public class CaptureViewModelTests
         Assert.True(File.Exists(row.ImagePath));
         Assert.Equal(0, rig.Capture.ScannerInboxFileCount);
         Assert.Equal("Lightning Bolt", rig.Main.Rows[0].Name);
+    }
+
+    [Fact]
+    public async Task NextBinTakesLaterScansAndImportMakesOneSessionPerBin()
+    {
+        var rig = new CaptureRig(_ => [CaptureRig.Card("bolt", 1.0)]);
+        rig.Capture.NextBinCommand.Execute(null);
+        Assert.Contains("Press Start", rig.Capture.StatusMessage);
+
+        rig.Capture.Start();
+        rig.Drop("1.png");
+        await CaptureRig.Until(() => rig.Main.Rows.Count == 1);
+        rig.Capture.NextBinCommand.Execute(null);
+        Assert.Contains("E0002", rig.Capture.StatusMessage);
+        rig.Drop("2.png");
+        await CaptureRig.Until(() => rig.Main.Rows.Count == 2);
+
+        Assert.Equal(["E0001", "E0002"], rig.Capture.Items.Select(row => row.Bin));
+        Assert.Equal(Path.Combine(rig.Parent, "E0002", "2.png"), rig.Capture.Items[1].ImagePath);
+        await rig.Capture.SignInGoogleCommand.ExecuteAsync(null);
+        await rig.Capture.ImportCommand.ExecuteAsync(null);
+        Assert.Equal(["E0001", "E0002"], rig.Api.Imports.Select(import => import.Request.Location));
+        Assert.All(rig.Api.Imports, import => Assert.Single(import.Session.Items));
+        Assert.Equal("Imported 2 card(s) into E0001, E0002.", rig.Capture.StatusMessage);
+    }
+
+    [Fact]
+    public async Task StopLeavesLaterScansInTheInbox()
+    {
+        var rig = new CaptureRig(_ => []);
+        rig.Capture.Start();
+        rig.Capture.StopCommand.Execute(null);
+        Assert.False(rig.Capture.IsCapturing);
+
+        var late = rig.Drop("late.png");
+        await Task.Delay(1500);
+        Assert.True(File.Exists(late));
+        Assert.Empty(rig.Capture.Items);
     }
 
     [Fact]
@@ -89,20 +126,25 @@ public class CaptureViewModelTests
     }
 
     [Fact]
-    public async Task ExportHandsTheCsvOfUnskippedRowsToTheSaveDialog()
+    public async Task ExportsHandTheirCsvToTheSaveDialog()
     {
-        var rig = new CaptureRig(path => path.Contains("skip") ? [CaptureRig.Card("x", 0.5, "Shock")] : [CaptureRig.Card("bolt", 1.0)]);
+        var rig = new CaptureRig(path => path.Contains("skip") ? [CaptureRig.Card("x", 0.5, "Shock")] : path.Contains("blank") ? [] : [CaptureRig.Card("bolt", 1.0)]);
         await rig.Capture.IngestAsync(rig.Image("keep.png"));
         await rig.Capture.IngestAsync(rig.Image("skip.png"));
+        await rig.Capture.IngestAsync(rig.Image("blank.png"));
         rig.Capture.SkipItemCommand.Execute(rig.Capture.Items[1]);
+        rig.Capture.ToggleFoilCommand.Execute(rig.Capture.Items[0]);
 
         await rig.Capture.ExportCsvCommand.ExecuteAsync(null);
+        await rig.Capture.ExportManaboxCsvCommand.ExecuteAsync(null);
 
-        var (name, content) = Assert.Single(rig.SaveTarget.Saved);
-        Assert.EndsWith(".csv", name);
-        Assert.Equal(RawScanCsvExport.Generate([rig.Capture.Items[0].Card], "en"), content);
-        Assert.DoesNotContain("Shock", content);
-        Assert.Contains("/exports/scan.csv", rig.Capture.StatusMessage);
+        var (raw, manabox) = (rig.SaveTarget.Saved[0], rig.SaveTarget.Saved[1]);
+        Assert.EndsWith(".csv", raw.Name);
+        Assert.Equal(RawScanCsvExport.Generate([rig.Capture.Items[0].Card], "en"), raw.Content);
+        Assert.DoesNotContain("Shock", raw.Content);
+        Assert.StartsWith("spellbook-capture-manabox-", manabox.Name);
+        Assert.Equal(ManaboxCsvExport.Header + "\r\nLightning Bolt,m10,146,foil,1,bolt,NM\r\n", manabox.Content);
+        Assert.Equal("Exported 1 card(s) to /exports/scan.csv", rig.Capture.StatusMessage);
     }
 
     [Fact]

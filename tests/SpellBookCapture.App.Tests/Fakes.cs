@@ -96,6 +96,14 @@ internal sealed class CaptureRig
         return path;
     }
 
+    /// <summary>Saves a card image into the scanner inbox, as the scanner does.</summary>
+    public string Drop(string name)
+    {
+        var path = Path.Combine(Capture.ScannerInboxFolder, name);
+        File.Move(Image(name), path);
+        return path;
+    }
+
     public static async Task Until(Func<bool> condition)
     {
         for (var i = 0; i < 200 && !condition(); i++) await Task.Delay(50);

@@ -42,7 +42,7 @@ public class HeadlessWindowTests
 
         Assert.False(startCapturing.IsEffectivelyVisible);
         Assert.True(viewModel.IsCapturing);
-        Assert.All(new[] { "Start", "Export CSV", "Import" }, caption => Assert.True(Find<Button>(capture, b => caption.Equals(b.Content)).IsEffectivelyVisible));
+        Assert.All(new[] { "Start", "Stop", "Next bin", "Export CSV", "Export ManaBox CSV", "Import" }, caption => Assert.True(Find<Button>(capture, b => caption.Equals(b.Content)).IsEffectivelyVisible));
         Assert.False(Find<Button>(capture, b => "Scan".Equals(b.Content)).IsEffectivelyVisible);
         capture.Close();
         main.Close();

@@ -151,6 +151,13 @@ public class ImportTests
     }
 
     [Fact]
+    public void ManaboxCsvUsesItsImportTermsAndQuotes() =>
+        Assert.Equal(
+            "Name,Set code,Collector number,Foil,Quantity,Scryfall ID,Condition\r\n" +
+            "\"Borrowing 100,000 Arrows\",m11,146,normal,1,sf-1,NM\r\n",
+            ManaboxCsvExport.Generate([new ManaboxExportCard("sf-1", "Borrowing 100,000 Arrows", "m11", "146", ScanFinish.Nonfoil, "NM")]));
+
+    [Fact]
     public async Task EvidenceIsBuiltOncePerScanFile()
     {
         var png = SmallPng();

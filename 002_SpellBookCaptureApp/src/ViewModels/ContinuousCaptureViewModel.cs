@@ -173,6 +173,29 @@ public sealed partial class ContinuousCaptureViewModel : ViewModelBase, IDisposa
         StatusMessage = $"Capturing into {BinFolder}. Scans saved to {ScannerInboxFolder} appear here.";
     }
 
+    /// <summary>Ends the capture loop; images saved to the inbox afterwards stay there until Start.</summary>
+    [RelayCommand]
+    private void Stop()
+    {
+        StopCapture();
+        StatusMessage = "Capture stopped. New scans wait in the scanner inbox until Start.";
+    }
+
+    /// <summary>Switches the capture loop to the next bin: later scans move into its folder and their rows carry its label.</summary>
+    [RelayCommand]
+    private void NextBin()
+    {
+        if (!IsCapturing)
+        {
+            StatusMessage = "Press Start before switching to the next bin.";
+            return;
+        }
+
+        Send(new NextBatch());
+        Directory.CreateDirectory(BinFolder);
+        StatusMessage = $"Capturing into bin {BinLabel} ({BinFolder}).";
+    }
+
     [RelayCommand]
     private async Task ScanAsync()
     {
@@ -275,15 +298,29 @@ public sealed partial class ContinuousCaptureViewModel : ViewModelBase, IDisposa
     }
 
     [RelayCommand]
-    private async Task ExportCsvAsync()
+    private Task ExportCsvAsync()
     {
         var cards = Items.Where(row => row.Status != ScanStatus.Skipped).Select(row => row.Card).ToList();
-        Send(new ExportRawCsv());
-        var savedTo = await _saveTarget.SaveAsync(
-            RawScanCsvExport.SuggestedFilename(DateTime.Now.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture)),
-            RawScanCsvExport.Generate(cards, "en"));
+        return ExportAsync(new ExportRawCsv(), cards.Count, RawScanCsvExport.SuggestedFilename(Today), RawScanCsvExport.Generate(cards, "en"));
+    }
+
+    /// <summary>Writes the confirmed rows as a ManaBox import.</summary>
+    [RelayCommand]
+    private Task ExportManaboxCsvAsync()
+    {
+        var cards = ConfirmedRows.Select(row => row.ManaboxCard).ToList();
+        return ExportAsync(new ExportManaboxCsv(), cards.Count, ManaboxCsvExport.SuggestedFilename(Today), ManaboxCsvExport.Generate(cards));
+    }
+
+    private static string Today => DateTime.Now.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture);
+
+    /// <summary>Hands the CSV to the save dialog, with the batch's export request and completion around it.</summary>
+    private async Task ExportAsync(BatchEvent request, int count, string suggestedFileName, string csv)
+    {
+        Send(request);
+        var savedTo = await _saveTarget.SaveAsync(suggestedFileName, csv);
         Send(new ExportDone());
-        StatusMessage = savedTo is null ? "Export cancelled." : $"Exported {cards.Count} card(s) to {savedTo}";
+        StatusMessage = savedTo is null ? "Export cancelled." : $"Exported {count} card(s) to {savedTo}";
     }
 
     [RelayCommand]
@@ -318,7 +355,7 @@ public sealed partial class ContinuousCaptureViewModel : ViewModelBase, IDisposa
         }
     }
 
-    /// <summary>Stops the capture loop and imports the confirmed rows into the current bin.</summary>
+    /// <summary>Stops the capture loop and imports the confirmed rows, one session per bin, each into its own bin.</summary>
     [RelayCommand]
     private async Task ImportAsync()
     {
@@ -337,14 +374,23 @@ public sealed partial class ContinuousCaptureViewModel : ViewModelBase, IDisposa
             return;
         }
 
-        var session = new ReviewSession(confirmed.Select(ToReviewSessionItem));
+        var bins = confirmed.GroupBy(row => row.Bin).ToList();
         try
         {
-            var result = await _services.Api.ImportReviewedSessionAsync(session,
-                new ImportRequest(BinLabel, _settings.DefaultCondition, _settings.DefaultAcquisitionCost, _settings.WorkspaceId));
-            Send(new ImportSucceeded(result.SessionId, Items.Count - confirmed.Count));
-            confirmed.ForEach(row => row.IsImported = true);
-            StatusMessage = $"Imported {result.ImportedCount} card(s) into {BinLabel}.";
+            var (importedCount, sessionId) = (0, "");
+            foreach (var bin in bins)
+            {
+                var result = await _services.Api.ImportReviewedSessionAsync(new ReviewSession(bin.Select(ToReviewSessionItem)),
+                    new ImportRequest(bin.Key, _settings.DefaultCondition, _settings.DefaultAcquisitionCost, _settings.WorkspaceId));
+                (importedCount, sessionId) = (importedCount + result.ImportedCount, result.SessionId);
+                foreach (var row in bin)
+                {
+                    row.IsImported = true;
+                }
+            }
+
+            Send(new ImportSucceeded(sessionId, Items.Count - confirmed.Count));
+            StatusMessage = $"Imported {importedCount} card(s) into {string.Join(", ", bins.Select(bin => bin.Key))}.";
         }
         catch (Exception ex) when (ex is SpellBookApiException or HttpRequestException)
         {
