@@ -148,6 +148,33 @@ public class CaptureViewModelTests
     }
 
     [Fact]
+    public async Task FilterChipsCountTheRowsAndNarrowTheShownOnes()
+    {
+        var helix = new Candidate("helix", "Lightning Helix", "rav", "213", ScanFinish.Foil, 1.0, Rarity: "Uncommon");
+        var rig = new CaptureRig(path => path.Contains("helix") ? [helix] : [CaptureRig.Card("bolt", 1.0)]);
+        foreach (var name in new[] { "1.png", "helix.png", "3.png" })
+        {
+            await rig.Capture.IngestAsync(rig.Image(name));
+        }
+
+        string Chips() => string.Join(" | ", rig.Capture.FilterChips.Select(chip => chip.DisplayLabel));
+        Assert.Equal("All 3 * | Nonfoil 2 | Foil 1 | Review 0 | All sets 3 | M10 2 | RAV 1 | Common 2 | Uncommon 1 | Rare 0 | Mythic 0", Chips());
+
+        rig.Capture.FilterCommand.Execute(ReviewRowFilterChip.FoilKey);
+        Assert.Equal(["Lightning Helix"], rig.Capture.ShownItems.Select(row => row.Name));
+        rig.Capture.FilterCommand.Execute(ReviewRowFilterChip.SetPrefix + "m10");
+        await rig.Capture.IngestAsync(rig.Image("4.png"));
+        Assert.Equal([1, 3, 4], rig.Capture.ShownItems.Select(row => row.Order));
+        rig.Capture.FilterCommand.Execute(ReviewRowFilterChip.AllKey);
+        Assert.Equal(rig.Capture.Items, rig.Capture.ShownItems);
+
+        rig.Capture.ReviewItemCommand.Execute(rig.Capture.Items[0]);
+        rig.Capture.ToggleFoilCommand.Execute(rig.Capture.Items[0]);
+        rig.Capture.ConfirmItemCommand.Execute(rig.Capture.Items[0]);
+        Assert.StartsWith("All 4 * | Nonfoil 2 | Foil 2 | Review 0 |", Chips());
+    }
+
+    [Fact]
     public async Task SignInStoresTheTokenAndShowsWhoSignedIn()
     {
         var rig = new CaptureRig(_ => []);

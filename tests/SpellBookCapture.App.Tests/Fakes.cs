@@ -71,17 +71,18 @@ internal sealed class CaptureRig
     public FakeShell Shell { get; }
     public FakeApi Api { get; } = new();
     public InMemoryAuthTokenStore Tokens { get; } = new();
+    public CaptureServices Services { get; }
     public ContinuousCaptureViewModel Capture { get; }
 
     public CaptureRig(Func<string, IReadOnlyList<Candidate>> recognize, bool folderChosen = true, IOAuthSignInService? signIn = null, bool onboardingDone = true)
     {
         Shell = new FakeShell(Parent);
         var settings = new CaptureSettings("http://127.0.0.1:1", folderChosen ? Parent : "", OnboardingCompleted: onboardingDone);
-        var services = new CaptureServices(
+        Services = new CaptureServices(
             new CaptureSettingsStore(Path.Combine(Parent, "settings.json")), settings, new FakeRecognizer(recognize),
             () => throw new InvalidOperationException("No OCR engine in this test."), Api, Tokens, signIn ?? new FakeSignIn(),
             new NoHardwareScannerDriver(), cards => App.ShowConfirmed(Main, cards));
-        Capture = new ContinuousCaptureViewModel(services, new InlineUiDispatcher(), SaveTarget, Shell);
+        Capture = new ContinuousCaptureViewModel(Services, new InlineUiDispatcher(), SaveTarget, Shell);
     }
 
     public static Candidate Card(string id, double score, string name = "Lightning Bolt") =>

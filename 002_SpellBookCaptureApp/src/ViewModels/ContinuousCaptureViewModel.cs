@@ -32,6 +32,7 @@ public sealed partial class ContinuousCaptureViewModel : ViewModelBase, IDisposa
     private Timer? _readinessWatch;
     private int _order;
     private List<RawScanCard> _handedOver = [];
+    private string _filterKey = ReviewRowFilterChip.AllKey;
 
     public ContinuousCaptureViewModel(CaptureServices services, IUiDispatcher ui, ICsvSaveTarget saveTarget, IWindowShell window)
     {
@@ -48,9 +49,15 @@ public sealed partial class ContinuousCaptureViewModel : ViewModelBase, IDisposa
         }
 
         _ = Task.Run(CheckOcrAsync);
+        ApplyFilter();
     }
 
     public ObservableCollection<ContinuousScanRowViewModel> Items { get; } = new();
+
+    /// <summary>The rows the active filter chip matches, in scan order.</summary>
+    public ObservableCollection<ContinuousScanRowViewModel> ShownItems { get; } = new();
+
+    public ObservableCollection<ReviewRowFilterChip> FilterChips { get; } = new();
 
     public OnboardingViewModel Onboarding { get; }
 
@@ -225,6 +232,7 @@ public sealed partial class ContinuousCaptureViewModel : ViewModelBase, IDisposa
             row = new ContinuousScanRowViewModel(++_order, BinLabel, path,
                 CardMachine.Initial(new CardInput(ScanId: Path.GetFileName(path))), SessionFinish, _settings.DefaultCondition);
             Items.Add(row);
+            ApplyFilter();
         });
 
         var outcome = await Task.Run<CardEvent>(async () =>
@@ -282,7 +290,7 @@ public sealed partial class ContinuousCaptureViewModel : ViewModelBase, IDisposa
 
     /// <summary>
     /// Routes the event through the row's card machine, then hands the cards confirmed now to the main
-    /// window whenever they changed.
+    /// window whenever they changed, and refreshes the filter chips and the shown rows.
     /// </summary>
     private CardState Apply(ContinuousScanRowViewModel row, CardEvent @event)
     {
@@ -294,8 +302,70 @@ public sealed partial class ContinuousCaptureViewModel : ViewModelBase, IDisposa
             _services.ConfirmedCardsChanged(confirmed);
         }
 
+        ApplyFilter();
         return state;
     }
+
+    /// <summary>Makes the chip's key the one active filter.</summary>
+    [RelayCommand]
+    private void Filter(string key)
+    {
+        _filterKey = key;
+        ApplyFilter();
+    }
+
+    /// <summary>
+    /// Rebuilds the chips with the count of rows each matches (one chip per set code among the rows), then
+    /// shows the rows the active key matches, keeping the rows already shown in place.
+    /// </summary>
+    private void ApplyFilter()
+    {
+        (string Key, string Label)[] chips =
+        [
+            (ReviewRowFilterChip.AllKey, "All"), (ReviewRowFilterChip.NonfoilKey, "Nonfoil"), (ReviewRowFilterChip.FoilKey, "Foil"),
+            (ReviewRowFilterChip.ReviewKey, "Review"), (ReviewRowFilterChip.AllSetsKey, "All sets"),
+            .. Items.Select(row => row.SetCode).Where(code => code.Length > 0).Distinct().Order(StringComparer.Ordinal)
+                .Select(code => (ReviewRowFilterChip.SetPrefix + code, code)),
+            (ReviewRowFilterChip.CommonKey, "Common"), (ReviewRowFilterChip.UncommonKey, "Uncommon"),
+            (ReviewRowFilterChip.RareKey, "Rare"), (ReviewRowFilterChip.MythicKey, "Mythic"),
+        ];
+        FilterChips.Clear();
+        foreach (var (key, label) in chips)
+        {
+            FilterChips.Add(ReviewRowFilterChip.Create(key, label, Items.Count(row => Matches(row, key)), _filterKey));
+        }
+
+        var shown = Items.Where(row => Matches(row, _filterKey)).ToList();
+        for (var i = ShownItems.Count - 1; i >= 0; i--)
+        {
+            if (!shown.Contains(ShownItems[i]))
+            {
+                ShownItems.RemoveAt(i);
+            }
+        }
+
+        for (var i = 0; i < shown.Count; i++)
+        {
+            if (i == ShownItems.Count || ShownItems[i] != shown[i])
+            {
+                ShownItems.Insert(i, shown[i]);
+            }
+        }
+    }
+
+    /// <summary>All and All sets match every row; AllSetsKey is tested before SetPrefix, which it starts with.</summary>
+    private static bool Matches(ContinuousScanRowViewModel row, string key) => key switch
+    {
+        ReviewRowFilterChip.NonfoilKey => row.CardFinish == ScanFinish.Nonfoil,
+        ReviewRowFilterChip.FoilKey => row.CardFinish == ScanFinish.Foil,
+        ReviewRowFilterChip.ReviewKey => row.NeedsReview,
+        ReviewRowFilterChip.AllSetsKey => true,
+        _ when key.StartsWith(ReviewRowFilterChip.SetPrefix, StringComparison.Ordinal) =>
+            string.Equals(row.SetCode, key[ReviewRowFilterChip.SetPrefix.Length..], StringComparison.OrdinalIgnoreCase),
+        _ when key.StartsWith(ReviewRowFilterChip.RarityPrefix, StringComparison.Ordinal) =>
+            row.Rarity == key[ReviewRowFilterChip.RarityPrefix.Length..],
+        _ => true,
+    };
 
     [RelayCommand]
     private Task ExportCsvAsync()

@@ -12,6 +12,8 @@ public partial class ContinuousCaptureView : Window
     public ContinuousCaptureView()
     {
         InitializeComponent();
+        FilterBar.ItemsPanel = CaptureLayout.CreateFilterItemsPanel();
+        FilterBar.ItemTemplate = CaptureLayout.CreateFilterButtonTemplate();
     }
 
     /// <summary>

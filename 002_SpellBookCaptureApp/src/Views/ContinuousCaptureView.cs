@@ -96,16 +96,15 @@ public partial class ContinuousCaptureView : Window
                 Padding = new Thickness(9, 3, 9, 3),
                 Margin = new Thickness(0, 0, 6, 6),
             };
-            button.Bind(ContentControl.ContentProperty, new Binding("Key"));
+            button.Bind(ContentControl.ContentProperty, new Binding("DisplayLabel"));
             // The button's DataContext is the filter item, so the command is taken from the
             // DataContext of the nearest ItemsControl ancestor.
             button.Bind(Button.CommandProperty, new Binding("DataContext.FilterCommand")
             {
                 RelativeSource = new RelativeSource(RelativeSourceMode.FindAncestor) { AncestorType = typeof(ItemsControl) },
             });
-            // The button shows the item's Key but sends its Label as the command parameter, so
-            // each item needs both.
-            button.Bind(Button.CommandParameterProperty, new Binding("Label"));
+            // The button shows the chip's DisplayLabel and sends its Key as the command parameter.
+            button.Bind(Button.CommandParameterProperty, new Binding("Key"));
             return button;
         });
     }
