@@ -47,6 +47,9 @@ public class AttributionTests
 
         Assert.Equal("126", StripLineOcrParser.Parse([new OcrLine("126/003", 0.9, 0.02), new OcrLine("U 0O279", 0.92, 0.02)]).CollectorNumber);
         Assert.Equal("279", StripLineOcrParser.Parse([new OcrLine("u 0O279", 0.92, 0.02)]).CollectorNumber);
+        // Digit-like letters count in either case: an 'l' in the uppercased wrapped header, a 'z' on a rarity line.
+        Assert.Equal("146", StripLineOcrParser.Parse([new OcrLine("R 0l46", 0.9, 0.02), new OcrLine("M11 · EN", 0.92, 0.02)]).CollectorNumber);
+        Assert.Equal("225", StripLineOcrParser.Parse([new OcrLine("r 02z5", 0.92, 0.02)]).CollectorNumber);
         Assert.Equal("271", StripLineOcrParser.CorrectCollector("R0271"));
         Assert.Null(StripLineOcrParser.CorrectCollector("000"));
         Assert.Null(StripLineOcrParser.CorrectCollector("7"));

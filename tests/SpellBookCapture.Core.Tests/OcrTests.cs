@@ -10,16 +10,17 @@ public class OcrTests
 {
     internal static readonly string CardPng = Path.Combine(AppContext.BaseDirectory, "Data", "card.png");
 
-    /// <summary>Answers only the printing it was built for, and records what it was asked.</summary>
-    internal sealed class OnePrintingResolver : ICardResolver
+    /// <summary>Answers only the printing it was built for, at the given score and for the first answers
+    /// questions, and records what it was asked.</summary>
+    internal sealed class OnePrintingResolver(double score = 1.0, int answers = int.MaxValue) : ICardResolver
     {
         public List<string> Asked { get; } = [];
 
         public Task<IReadOnlyList<Candidate>> ResolveSetCollectorAsync(string? setCode, string collectorNumber, ScanFinish finish, string language, CancellationToken cancellationToken = default)
         {
             Asked.Add($"{setCode} {collectorNumber}");
-            IReadOnlyList<Candidate> hit = string.Equals(setCode, "m11", StringComparison.OrdinalIgnoreCase) && AttributionParser.NormalizeCollectorNumber(collectorNumber) == "146"
-                ? [new Candidate("sf-bolt", "Lightning Bolt", "m11", "146", finish, 1.0, Usd: 1.5)]
+            IReadOnlyList<Candidate> hit = Asked.Count <= answers && string.Equals(setCode, "m11", StringComparison.OrdinalIgnoreCase) && AttributionParser.NormalizeCollectorNumber(collectorNumber) == "146"
+                ? [new Candidate("sf-bolt", "Lightning Bolt", "m11", "146", finish, score, Usd: 1.5)]
                 : [];
             return Task.FromResult(hit);
         }
@@ -55,6 +56,18 @@ public class OcrTests
 
         Assert.Equal("sf-bolt", Assert.Single(result.Candidates).ScryfallId);
         Assert.Matches("^M11 0?146$", resolver.Asked[0]);
+    }
+
+    [Fact]
+    public async Task AWeakMatchStandsWhenTheWholeCardRetryResolvesNothing()
+    {
+        var resolver = new OnePrintingResolver(score: 0.8, answers: 1);
+        using var recognizer = new TesseractRecognizer(() => new TesseractOcrEngine(), resolver);
+
+        var hit = Assert.Single((await recognizer.RecognizeAsync(new RecognitionRequest(CardPng))).Candidates);
+
+        Assert.Equal(("sf-bolt", 0.8), (hit.ScryfallId, hit.Score));
+        Assert.Matches("^M11 0?146$", resolver.Asked[1]);
     }
 
     [Fact]

@@ -69,6 +69,11 @@ public class ResolverTests
         Assert.Equal(2, handler.Urls.Count);
         Assert.Empty(await resolver.SearchByNameAsync("Bolt", ScanFinish.Nonfoil));
         Assert.Empty(await new SpellBookCardResolver("http://cards.test", http: new HttpClient(handler)).SearchByNameAsync("Bolt", ScanFinish.Nonfoil));
+
+        // A success status with a body that is no JSON (a proxy's error page), and a number read without a set.
+        var proxyPage = new SpellBookCardResolver("http://cards.test", new FixedResolver("fallback"), new HttpClient(new FakeHandler(_ => (HttpStatusCode.OK, "<html>Bad gateway</html>"))));
+        Assert.Equal("fallback", (await proxyPage.ResolveSetCollectorAsync("m11", "146", ScanFinish.Nonfoil, "en"))[0].ScryfallId);
+        Assert.Equal("fallback", (await resolver.ResolveSetCollectorAsync(null, "146", ScanFinish.Nonfoil, "en"))[0].ScryfallId);
     }
 
     [Fact]
@@ -88,6 +93,7 @@ public class ResolverTests
         Assert.Single(await resolver.ResolveSetCollectorAsync("m11", "146", ScanFinish.Nonfoil, "de"));
         Assert.EndsWith("/cards/m11/146/de", handler.Urls[^1]);
         Assert.Empty(await resolver.ResolveSetCollectorAsync("m11", "999", ScanFinish.Nonfoil, null));
+        Assert.Empty(await resolver.ResolveSetCollectorAsync(null, "146", ScanFinish.Nonfoil, "en"));
 
         var named = Assert.Single(await resolver.SearchByNameAsync("Lightning Bolt M11", ScanFinish.Nonfoil));
         Assert.Equal(0.0, named.Score);

@@ -2,6 +2,7 @@ using System.Globalization;
 using System.Net.Http.Headers;
 using System.Net.Http.Json;
 using System.Text;
+using System.Text.Json;
 using System.Text.Json.Serialization;
 
 namespace SpellBookCapture.Core.Recognizer;
@@ -44,12 +45,18 @@ public sealed class ScryfallResolver : ICardResolver
     }
 
     public async Task<IReadOnlyList<Candidate>> ResolveSetCollectorAsync(
-        string setCode,
+        string? setCode,
         string collectorNumber,
         ScanFinish finish,
         string? language,
         CancellationToken cancellationToken = default)
     {
+        // The printing lookup is addressed by set, so a number without a set finds nothing here.
+        if (setCode is null)
+        {
+            return Array.Empty<Candidate>();
+        }
+
         // Each normalized form of the collector number is tried in order, and the first hit wins,
         // so a number read several ways still resolves to one printing.
         foreach (var collector in AttributionParser.NormalizedCollectorLookupCandidates(collectorNumber))
@@ -151,8 +158,8 @@ public sealed class ScryfallResolver : ICardResolver
     }
 
     /// <summary>
-    /// Network failures, timeouts and non-success statuses all come back as null, so callers treat
-    /// them the same as "not found".
+    /// Network failures, timeouts, non-success statuses and unreadable bodies all come back as null,
+    /// so callers treat them the same as "not found"; the caller's own cancellation is thrown.
     /// </summary>
     private async Task<T?> GetAsync<T>(string url, CancellationToken cancellationToken)
         where T : class
@@ -167,7 +174,11 @@ public sealed class ScryfallResolver : ICardResolver
         {
             return null;
         }
-        catch (TaskCanceledException)
+        catch (JsonException)
+        {
+            return null;
+        }
+        catch (TaskCanceledException) when (!cancellationToken.IsCancellationRequested)
         {
             return null;
         }

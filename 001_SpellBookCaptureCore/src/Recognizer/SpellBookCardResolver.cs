@@ -1,6 +1,7 @@
 using System.Collections.Concurrent;
 using System.Globalization;
 using System.Net.Http.Json;
+using System.Text.Json;
 using System.Text.Json.Serialization;
 
 namespace SpellBookCapture.Core.Recognizer;
@@ -36,7 +37,7 @@ public sealed class SpellBookCardResolver : ICardResolver
     }
 
     public async Task<IReadOnlyList<Candidate>> ResolveSetCollectorAsync(
-        string setCode,
+        string? setCode,
         string collectorNumber,
         ScanFinish finish,
         string? language,
@@ -52,7 +53,7 @@ public sealed class SpellBookCardResolver : ICardResolver
 
         // Language and finish are not sent to the service; they only split cache entries and are
         // passed on to the fallback.
-        var path = "/cards/resolve-printing?set=" + Uri.EscapeDataString(setCode) +
+        var path = "/cards/resolve-printing?set=" + Uri.EscapeDataString(setCode ?? "") +
                    "&number=" + Uri.EscapeDataString(collectorNumber);
 
         var envelope = await GetAsync<PrintingEnvelope>(path, cancellationToken);
@@ -110,8 +111,8 @@ public sealed class SpellBookCardResolver : ICardResolver
     {
         try
         {
-            // Failures are mapped to null the same way as in the direct resolver, which is what
-            // routes a call to the fallback.
+            // Failures and unreadable bodies are mapped to null the same way as in the direct
+            // resolver, which is what routes a call to the fallback.
             using var response = await _http.GetAsync(_base + path, cancellationToken);
             if (!response.IsSuccessStatusCode)
             {
@@ -124,7 +125,11 @@ public sealed class SpellBookCardResolver : ICardResolver
         {
             return null;
         }
-        catch (TaskCanceledException)
+        catch (JsonException)
+        {
+            return null;
+        }
+        catch (TaskCanceledException) when (!cancellationToken.IsCancellationRequested)
         {
             return null;
         }

@@ -109,7 +109,7 @@ public static partial class StripLineOcrParser
     }
 
     /// <summary>
-    /// Fixes OCR letters that are really digits (O→0, I/l→1, S→5, Z→2, B→8) and
+    /// Fixes OCR letters that are really digits, in either case (O→0, I/L→1, S→5, Z→2, B→8), and
     /// strips a stuck-on leading rarity letter, then pulls the collector number out of the result.
     /// The joined digits are used when there are at least three of them and at most one
     /// alphanumeric character of the token is not a digit; otherwise the longest digit run is used.
@@ -137,10 +137,10 @@ public static partial class StripLineOcrParser
         return stripped.Length > 0 ? stripped : null;
     }
 
-    private static char MapDigit(char c) => c switch
+    private static char MapDigit(char c) => char.ToUpperInvariant(c) switch
     {
-        'O' or 'o' => '0',
-        'I' or 'l' => '1',
+        'O' => '0',
+        'I' or 'L' => '1',
         'S' => '5',
         'Z' => '2',
         'B' => '8',

@@ -127,12 +127,17 @@ public sealed class TesseractRecognizer : IRecognizer, IDisposable
                     titleCandidates.Add(attribution.Title!);
                 }
                 titleCandidates.AddRange(attribution.TitleAlternatives);
-                exact = await ResolveSetCollectorWithTokenFallback(
+                var retried = await ResolveSetCollectorWithTokenFallback(
                     attribution,
                     effectiveFinish,
                     titleCandidates,
                     trustUntitledExact: true,
                     cancellationToken);
+                // A retry that reads or resolves nothing keeps the targeted read's weak match.
+                if (retried.Count > 0)
+                {
+                    exact = retried;
+                }
                 // The retry's read time is counted toward exactMs, and the second resolve also
                 // happens before exactMs is logged. attributionMs still covers only the first
                 // read.

@@ -61,7 +61,7 @@ public sealed class VelopackAppUpdateService : IAppUpdateService
                 false,
                 "No public update feed is available for this local build. You can keep using the installed app.");
         }
-        catch (Exception ex)
+        catch (Exception ex) when (ex is not OperationCanceledException)
         {
             return new AppUpdateCheckResult(false, "Update check failed: " + ex.Message);
         }
