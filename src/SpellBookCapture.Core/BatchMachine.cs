@@ -1,11 +1,8 @@
-using SpellBookCapture.Core;
-
 namespace SpellBookCapture.Core;
 
 /// <summary>
-/// Pure reducer for the streamlined batch workflow (design doc "Pure Transition Model").
-/// No I/O, no clock: time enters only via the events (InputClosed.UtcEnded,
-/// ExportRequested.RequestedAtUtc, Importing.StartedAtUtc) supplied by the shell.
+/// Pure reducer for the streamlined batch workflow.
+/// No I/O, no clock: every change enters through the events supplied by the shell.
 /// </summary>
 public static class BatchMachine
 {
@@ -103,11 +100,10 @@ public static class BatchMachine
         _ => NoOp(BatchState.IngestingLive, context),
     };
 
-    // Capture loop ("Flow 2"): same live-card events as IngestingLive, but no ReplaceMode
+    // Capture loop: same live-card events as IngestingLive, but no ReplaceMode
     // guard, no EndLiveScan exit -- the operator presses Stop explicitly -- and one extra
     // pair of Capture/Export controls. NextBatch bin-switches in place; it never leaves
-    // CapturingLive (research/capture-loop-design.md's "bin switching does not leave the
-    // state" answer).
+    // CapturingLive.
     private static BatchTransition CapturingLive(BatchContext context, BatchEvent @event) => @event switch
     {
         NextBatch => NoOp(BatchState.CapturingLive, AdvanceBin(context)),
@@ -180,7 +176,7 @@ public static class BatchMachine
         _ => NoOp(BatchState.Done, context),
     };
 
-    // Auto-import gate (design doc constraints 7/9): toggle on (auto_import = true) AND not
+    // Auto-import gate: toggle on (auto_import = true) AND not
     // replace mode AND at least one confirmed, none needs_review. A replace batch always
     // ingests normally and falls through to ordinary Reviewing, even with auto-import on.
     private static bool AutoImportReady(BatchContext c)
@@ -216,7 +212,7 @@ public static class BatchMachine
             NeedsReviewRows = c.NeedsReviewRows + e.NeedsReviewDelta,
         };
 
-    // Design doc: LiveCardIngested carries deltas, RollupChanged carries absolute
+    // LiveCardIngested carries deltas, RollupChanged carries absolute
     // recomputed totals -- applying a rollup simply overwrites the three row counts.
     private static BatchContext ApplyRollup(BatchContext c, RollupChanged e)
         => c with
@@ -239,7 +235,7 @@ public static class BatchMachine
             NeedsReviewRows = e.LeftoverRows,
         };
 
-    // Design doc: "NewBatch - (all) -> Idle, reset counters; replace_mode untouched".
+    // NewBatch goes to Idle and resets the counters; replace mode is untouched.
     private static BatchContext ResetBatch(BatchContext c)
         => c with
         {

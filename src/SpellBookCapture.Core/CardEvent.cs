@@ -1,5 +1,3 @@
-using System.Collections.Generic;
-
 namespace SpellBookCapture.Core;
 
 // Events exchanged between the scanner session and the browser panel.

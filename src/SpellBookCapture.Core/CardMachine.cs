@@ -200,13 +200,12 @@ public static class CardMachine
     {
         // The finish is written onto every candidate, not just the chosen one. A candidate
         // confirmed later therefore already carries the user's finish.
-        var copy = context with
+        return context with
         {
             Chosen = context.Chosen is null ? null : context.Chosen with { Finish = finish },
             Candidates = WithFinish(context.Candidates, finish),
             UserTouchedFinish = true
         };
-        return copy;
     }
 
     /// <summary>
@@ -238,10 +237,12 @@ public static class CardMachine
 
         // This also runs when the candidate list is empty. Then only the chosen match, if any,
         // becomes foil.
-        var copy = context with { Candidates = WithFinish(context.Candidates, ScanFinish.Foil) };
-        copy = copy with { Chosen = context.Chosen is null ? null : context.Chosen with { Finish = ScanFinish.Foil } };
-        copy = copy with { AutoFoilScore = score };
-        return copy;
+        return context with
+        {
+            Candidates = WithFinish(context.Candidates, ScanFinish.Foil),
+            Chosen = context.Chosen is null ? null : context.Chosen with { Finish = ScanFinish.Foil },
+            AutoFoilScore = score
+        };
     }
 
     /// <summary>

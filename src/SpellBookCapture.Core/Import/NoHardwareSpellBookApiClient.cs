@@ -11,7 +11,7 @@ internal sealed class NoHardwareSpellBookApiClient : ISpellBookApiClient
     {
         // This check still runs without hardware, so a wrong source fails here as it would in a
         // real session.
-        if (request.Source != "desktop-scan")
+        if (request.Source != ScanSessionSources.DesktopScan)
         {
             throw new ArgumentException("Windows Capture sessions must use desktop-scan.", nameof(request));
         }

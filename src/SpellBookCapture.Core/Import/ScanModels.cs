@@ -27,7 +27,7 @@ public sealed record CreateScanSessionRequest(
         string? name = null,
         string? defaultCondition = null,
         decimal? defaultAcquisitionCost = null)
-        => new("desktop-scan", workspaceId, name, defaultCondition, defaultAcquisitionCost);
+        => new(ScanSessionSources.DesktopScan, workspaceId, name, defaultCondition, defaultAcquisitionCost);
 }
 
 /// <summary>200 envelope.</summary>

@@ -45,20 +45,20 @@ public static class AttributionStripImaging
         // copy.
         double detectScale = Math.Min(1.0, (double)maxDim / Math.Max(origW, origH));
 
-        using Image<Rgba32> image0 = detectScale >= 1.0
+        using Image<Rgba32> working = detectScale >= 1.0
             ? image.Clone()
             : image.Clone(c => c.Resize(
                 Math.Max(1, (int)(origW * detectScale)),
                 Math.Max(1, (int)(origH * detectScale))));
 
-        int w = image0.Width;
-        int h = image0.Height;
+        int w = working.Width;
+        int h = working.Height;
         // Pixels are judged against the border color, so the card must sit on a backdrop that
         // fills the image edges.
-        Rgba32 background = EstimateBorderBackground(image0);
+        Rgba32 background = EstimateBorderBackground(working);
         int[] rowCounts = new int[h];
         int[] colCounts = new int[w];
-        image0.ProcessPixelRows(accessor =>
+        working.ProcessPixelRows(accessor =>
         {
             for (int y = 0; y < h; y++)
             {
@@ -91,9 +91,7 @@ public static class AttributionStripImaging
         int vSpan = bottom - top + 1;
         // For a vertical extent of 600 rows, a column needs at least 25 foreground pixels.
         int colThreshold = Math.Max(3, vSpan / 24);
-        (int Left, int Right) = WidestColumnRun(colCounts, colThreshold);
-        int left = Left;
-        int right = Right;
+        (int left, int right) = WidestColumnRun(colCounts, colThreshold);
         if (left < 0 || right <= left)
         {
             return new Rectangle(0, 0, origW, origH);

@@ -1,5 +1,3 @@
-using System.Collections.Generic;
-
 namespace SpellBookCapture.Core.Recognizer;
 
 /// <summary>

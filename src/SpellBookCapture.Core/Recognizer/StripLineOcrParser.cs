@@ -1,5 +1,3 @@
-using System.Collections.Generic;
-using System.Linq;
 using System.Text.RegularExpressions;
 using SpellBookCapture.Core.Ocr;
 
@@ -13,27 +11,27 @@ public static partial class StripLineOcrParser
     // " ‑ ", "+2 DE", " - DE".
     private const string Separator = @"[\s\-–—‑•·∙*★†+«»~°©'.]{1,3}";
 
-    [System.Text.RegularExpressions.GeneratedRegex("(?<rarity>[A-Z])\\s+(?<collector>[A-Z0-9][A-Z0-9]{2,5})\\s+(?<set>[A-Z0-9]{3,5})" + Separator + "(?<lang>[A-Z]{2})\\b")]
-    private static partial System.Text.RegularExpressions.Regex Era3Regex();
+    [GeneratedRegex("(?<rarity>[A-Z])\\s+(?<collector>[A-Z0-9][A-Z0-9]{2,5})\\s+(?<set>[A-Z0-9]{3,5})" + Separator + "(?<lang>[A-Z]{2})\\b")]
+    private static partial Regex Era3Regex();
 
     /// <summary>
     /// The lookahead limits the token to 3–5 characters and the body requires at least one letter,
     /// so an all-digit run such as "626" is never taken as a set code.
     /// </summary>
-    [System.Text.RegularExpressions.GeneratedRegex("\\b(?<set>(?=[A-Z0-9]{3,5}\\b)[A-Z0-9]*[A-Z][A-Z0-9]*)\\b" + Separator + "(?<lang>[A-Z]{2})\\b")]
-    private static partial System.Text.RegularExpressions.Regex SetLangRegex();
+    [GeneratedRegex("\\b(?<set>(?=[A-Z0-9]{3,5}\\b)[A-Z0-9]*[A-Z][A-Z0-9]*)\\b" + Separator + "(?<lang>[A-Z]{2})\\b")]
+    private static partial Regex SetLangRegex();
     /// <summary>
     /// The lookbehind stops a match from starting inside a longer number. "12345/003" does not
     /// match at all, rather than being read as "2345".
     /// </summary>
-    [System.Text.RegularExpressions.GeneratedRegex("(?<![0-9])(?<collector>[0-9]{1,4})/[0-9]{1,4}")]
-    private static partial System.Text.RegularExpressions.Regex SlashRegex();
+    [GeneratedRegex("(?<![0-9])(?<collector>[0-9]{1,4})/[0-9]{1,4}")]
+    private static partial Regex SlashRegex();
     /// <summary>
     /// This is case-insensitive and runs on the raw line text, so lowercase misreads such as "r
     /// o275" still match.
     /// </summary>
-    [System.Text.RegularExpressions.GeneratedRegex("(?<![A-Z0-9])[CURMLPS]\\s*(?<collector>[O0-9OISZBL][O0-9OISZBL]{2,6})(?![A-Z0-9])", RegexOptions.IgnoreCase)]
-    private static partial System.Text.RegularExpressions.Regex RarityCollectorRegex();
+    [GeneratedRegex("(?<![A-Z0-9])[CURMLPS]\\s*(?<collector>[O0-9OISZBL][O0-9OISZBL]{2,6})(?![A-Z0-9])", RegexOptions.IgnoreCase)]
+    private static partial Regex RarityCollectorRegex();
 
     public readonly record struct StripRead(string? SetCode, string? CollectorNumber, string? Language);
 
@@ -155,8 +153,8 @@ public static partial class StripLineOcrParser
         votes.Count == 0 ? null : votes.GroupBy(v => v).OrderByDescending(g => g.Count()).ThenBy(g => g.Key.Length).First().Key;
 
     // OCR sometimes glues the rarity letter to the number ("R0271").
-    [System.Text.RegularExpressions.GeneratedRegex("^[CURMLPS](?=[O0-9oISZBl])")]
-    private static partial System.Text.RegularExpressions.Regex LeadingRarityRegex();
-    [System.Text.RegularExpressions.GeneratedRegex("[0-9]+")]
-    private static partial System.Text.RegularExpressions.Regex DigitRunRegex();
+    [GeneratedRegex("^[CURMLPS](?=[O0-9oISZBl])")]
+    private static partial Regex LeadingRarityRegex();
+    [GeneratedRegex("[0-9]+")]
+    private static partial Regex DigitRunRegex();
 }

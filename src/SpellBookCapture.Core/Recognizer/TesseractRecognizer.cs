@@ -81,7 +81,6 @@ public sealed class TesseractRecognizer : IRecognizer, IDisposable
             $"title={attribution.Title ?? "-"} alternatives={alternativesLog} " +
             $"artSeries={attribution.IsArtSeries} token={attribution.IsToken}");
 
-        var effectiveFinish = _sessionFinish;
         var titleCandidates = new List<string>();
         if (HasSearchableTitle(attribution))
         {
@@ -97,7 +96,7 @@ public sealed class TesseractRecognizer : IRecognizer, IDisposable
             var exactWatch = Stopwatch.StartNew();
             var exact = await ResolveSetCollectorWithTokenFallback(
                 attribution,
-                effectiveFinish,
+                _sessionFinish,
                 titleCandidates,
                 trustUntitledExact: !attributionRead.SkippedWholeFallback,
                 cancellationToken);
@@ -129,7 +128,7 @@ public sealed class TesseractRecognizer : IRecognizer, IDisposable
                 titleCandidates.AddRange(attribution.TitleAlternatives);
                 var retried = await ResolveSetCollectorWithTokenFallback(
                     attribution,
-                    effectiveFinish,
+                    _sessionFinish,
                     titleCandidates,
                     trustUntitledExact: true,
                     cancellationToken);
@@ -175,7 +174,7 @@ public sealed class TesseractRecognizer : IRecognizer, IDisposable
             flippedTitleCandidates.AddRange(flipped.TitleAlternatives);
             var flippedResult = await ResolveSetCollectorWithTokenFallback(
                 flipped,
-                effectiveFinish,
+                _sessionFinish,
                 flippedTitleCandidates,
                 trustUntitledExact: true,
                 cancellationToken);
@@ -206,18 +205,14 @@ public sealed class TesseractRecognizer : IRecognizer, IDisposable
         if (!attribution.IsArtSeries
             && (attribution.SetCode is null || attribution.CollectorNumber is null))
         {
-            var exactWatch = Stopwatch.StartNew();
-            // Captures the image in a local for the rotation callback. The image stays alive for
-            // the rest of the method because of the using declaration.
-            var source = image;
+            var sidewaysWatch = Stopwatch.StartNew();
             var sideways = await AttributionResolution.ResolveSideways(
-                effectiveFinish,
+                _sessionFinish,
                 AttributionResolution.SidewaysRetryQuarterTurns,
-                turns => Task.FromResult(ReadAttributionRotated(source, turns)),
+                turns => Task.FromResult(ReadAttributionRotated(image, turns)),
                 (set, cn, finish, lang) => _resolver.ResolveSetCollectorAsync(set, cn, finish, lang, cancellationToken));
-            exactWatch.Stop();
-            // The variable name is reused, but this time measures the sideways pass only.
-            sidewaysMs = exactWatch.ElapsedMilliseconds;
+            sidewaysWatch.Stop();
+            sidewaysMs = sidewaysWatch.ElapsedMilliseconds;
             if (sideways is not null)
             {
                 LogRecognitionTiming(
@@ -229,17 +224,17 @@ public sealed class TesseractRecognizer : IRecognizer, IDisposable
                     sidewaysMs,
                     0,
                     totalWatch.ElapsedMilliseconds,
-                    sideways.Value.Item1.Count);
-                return new RecognitionResult(sideways.Value.Item1);
+                    sideways.Value.Matched.Count);
+                return new RecognitionResult(sideways.Value.Matched);
             }
         }
 
         // Pass 4 — name search.
         if (HasSearchableTitle(attribution))
         {
-            var exactWatch = Stopwatch.StartNew();
-            var named = await NameCandidates(attribution.Title!, attribution, effectiveFinish, cancellationToken);
-            exactWatch.Stop();
+            var nameWatch = Stopwatch.StartNew();
+            var named = await NameCandidates(attribution.Title!, attribution, _sessionFinish, cancellationToken);
+            nameWatch.Stop();
             if (named.Count > 0)
             {
                 LogRecognitionTiming(
@@ -249,7 +244,7 @@ public sealed class TesseractRecognizer : IRecognizer, IDisposable
                     attributionWatch.ElapsedMilliseconds,
                     exactMs,
                     sidewaysMs,
-                    exactWatch.ElapsedMilliseconds,
+                    nameWatch.ElapsedMilliseconds,
                     totalWatch.ElapsedMilliseconds,
                     named.Count);
                 return new RecognitionResult(named);
@@ -262,7 +257,7 @@ public sealed class TesseractRecognizer : IRecognizer, IDisposable
                 attributionWatch.ElapsedMilliseconds,
                 exactMs,
                 sidewaysMs,
-                exactWatch.ElapsedMilliseconds,
+                nameWatch.ElapsedMilliseconds,
                 totalWatch.ElapsedMilliseconds,
                 0);
             return RecognitionResult.Empty;
@@ -322,20 +317,20 @@ public sealed class TesseractRecognizer : IRecognizer, IDisposable
         }
 
         if (misread is not null)
-            {
-                var demoted = misread with { Score = 0.6 };
-                var named = HasSearchableTitle(attribution)
-                    ? await NameCandidates(
-                        attribution.Title!,
-                        attribution,
-                        finish,
-                        cancellationToken)
-                    : [];
-                // The misread printing is removed from the name results so it appears only once,
-                // as the demoted lead.
-                var rest = named.Where(c => c.ScryfallId != demoted.ScryfallId).ToList();
-                return [demoted, .. rest];
-            }
+        {
+            var demoted = misread with { Score = 0.6 };
+            var named = HasSearchableTitle(attribution)
+                ? await NameCandidates(
+                    attribution.Title!,
+                    attribution,
+                    finish,
+                    cancellationToken)
+                : [];
+            // The misread printing is removed from the name results so it appears only once,
+            // as the demoted lead.
+            var rest = named.Where(c => c.ScryfallId != demoted.ScryfallId).ToList();
+            return [demoted, .. rest];
+        }
         return [];
     }
 
@@ -546,8 +541,8 @@ public sealed class TesseractRecognizer : IRecognizer, IDisposable
     private (CardAttribution Attribution, IReadOnlyList<OcrLine> Lines, string Mode) ReadWholeCardAttribution(Image<Rgba32> image)
     {
         // Sparse pass over the whole card.
-        var strip = AttributionStripImaging.ToGray(image);
-        var lines = RunEngine(strip, OcrPageSegMode.SparseText, whitelist: null);
+        var gray = AttributionStripImaging.ToGray(image);
+        var lines = RunEngine(gray, OcrPageSegMode.SparseText, whitelist: null);
         return (AttributionParser.Parse(lines), lines, "whole");
     }
 
