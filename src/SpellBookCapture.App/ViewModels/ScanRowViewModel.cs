@@ -1,4 +1,5 @@
 using CommunityToolkit.Mvvm.ComponentModel;
+using Avalonia.Data.Converters;
 using Avalonia.Media.Imaging;
 using SpellBookCapture.Core;
 
@@ -50,7 +51,7 @@ public static class ScanImageConverter
         try
         {
             using var stream = File.OpenRead(path);
-            var decoded = Bitmap.DecodeToWidth(stream, decodeWidth, Avalonia.Media.Imaging.BitmapInterpolationMode.HighQuality);
+            var decoded = Bitmap.DecodeToWidth(stream, decodeWidth, BitmapInterpolationMode.HighQuality);
             stopwatch.Stop();
             // Only decodes slower than 250 ms are logged, to keep the log quiet for normal loads.
             if (stopwatch.ElapsedMilliseconds > 250)
@@ -95,23 +96,14 @@ public static class ScanImageConverter
         return bitmap;
     }
 
-    public static readonly Avalonia.Data.Converters.IValueConverter PathToBitmap =
-        new Avalonia.Data.Converters.FuncValueConverter<string?, Bitmap?>(path =>
-        {
-            return LoadBitmap(path, PreviewDecodeWidth);
-        });
+    public static readonly IValueConverter PathToBitmap =
+        new FuncValueConverter<string?, Bitmap?>(path => LoadBitmap(path, PreviewDecodeWidth));
 
-    public static readonly Avalonia.Data.Converters.IValueConverter PathToThumbnail =
-        new Avalonia.Data.Converters.FuncValueConverter<string?, Bitmap?>(path =>
-        {
-            return LoadBitmap(path, ThumbnailDecodeWidth);
-        });
+    public static readonly IValueConverter PathToThumbnail =
+        new FuncValueConverter<string?, Bitmap?>(path => LoadBitmap(path, ThumbnailDecodeWidth));
 
-    public static readonly Avalonia.Data.Converters.IValueConverter PathToHoverPreview =
-        new Avalonia.Data.Converters.FuncValueConverter<string?, Bitmap?>(path =>
-        {
-            return LoadBitmap(path, HoverPreviewDecodeWidth);
-        });
+    public static readonly IValueConverter PathToHoverPreview =
+        new FuncValueConverter<string?, Bitmap?>(path => LoadBitmap(path, HoverPreviewDecodeWidth));
 
     /// <summary>
     /// The cache holds bitmaps weakly, so an entry can lose its bitmap once nothing else references

@@ -2,14 +2,8 @@ using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Controls.Documents;
 using Avalonia.Data;
-using Avalonia.Input;
 using Avalonia.Layout;
 using Avalonia.Media;
-using Avalonia.Threading;
-using Avalonia.Interactivity;
-using SpellBookCapture.App.Services;
-using SpellBookCapture.App.ViewModels;
-using SpellBookCapture.Core.Services;
 
 namespace SpellBookCapture.App.Views;
 

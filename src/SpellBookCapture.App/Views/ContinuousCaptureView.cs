@@ -1,52 +1,48 @@
-using System;
-using System.Threading.Tasks;
+using System.ComponentModel;
+using System.Diagnostics;
 using Avalonia;
 using Avalonia.Controls;
-using Avalonia.Controls.ApplicationLifetimes;
-using Avalonia.Controls.Primitives;
 using Avalonia.Controls.Templates;
 using Avalonia.Data;
-using Avalonia.Layout;
-using Avalonia.Markup.Xaml;
 using Avalonia.Media;
+using Avalonia.Platform.Storage;
 using Avalonia.Threading;
 using SpellBookCapture.App.Services;
-using SpellBookCapture.App.ViewModels;
 using SpellBookCapture.Core;
-using SpellBookCapture.Core.Ocr;
 
 namespace SpellBookCapture.App.Views;
 
 public partial class ContinuousCaptureView : Window
 {
     private class AvaloniaUiDispatcher : IUiDispatcher {
-        public global::System.Threading.Tasks.Task InvokeAsync(Action action) {
+        public Task InvokeAsync(Action action) {
             // Off the UI thread the action is queued and the returned task completes once it has
             // run. On the UI thread it runs inline, so any exception it throws reaches the caller
             // directly instead of as a faulted task.
-            if (!Avalonia.Threading.Dispatcher.UIThread.CheckAccess())
+            if (!Dispatcher.UIThread.CheckAccess())
             {
                 // Convert Avalonia DispatcherOperation to Task to match interface
-                var operation = Avalonia.Threading.Dispatcher.UIThread.InvokeAsync(action);
+                var operation = Dispatcher.UIThread.InvokeAsync(action);
                 // DispatcherOperation implementations expose the completion as Task via GetTask()
                 return operation.GetTask();
-            }return RunInline(action);
+            }
+            return RunInline(action);
         }
-        static global::System.Threading.Tasks.Task RunInline(Action action) { action();return global::System.Threading.Tasks.Task.CompletedTask; }
+        static Task RunInline(Action action) { action(); return Task.CompletedTask; }
     }
     private class StorageProviderSaveTarget : ICsvSaveTarget {
-        Avalonia.Controls.Window _owner;
-        public StorageProviderSaveTarget(Avalonia.Controls.Window owner) => _owner = owner;
-        public async global::System.Threading.Tasks.Task<string?> SaveAsync(string suggestedFileName, string content) {
-            var storageProvider = ((global::Avalonia.Controls.TopLevel)_owner).StorageProvider;
-            var options = new global::Avalonia.Platform.Storage.FilePickerSaveOptions
+        Window _owner;
+        public StorageProviderSaveTarget(Window owner) => _owner = owner;
+        public async Task<string?> SaveAsync(string suggestedFileName, string content) {
+            var storageProvider = _owner.StorageProvider;
+            var options = new FilePickerSaveOptions
             {
                 Title = "Export raw scan CSV",
                 SuggestedFileName = suggestedFileName,
                 DefaultExtension = "csv",
                 FileTypeChoices = new[]
                 {
-                    new global::Avalonia.Platform.Storage.FilePickerFileType("CSV")
+                    new FilePickerFileType("CSV")
                     {
                         Patterns = new[] { "*.csv" },
                         MimeTypes = new[] { "text/csv" },
@@ -60,20 +56,20 @@ public partial class ContinuousCaptureView : Window
             await using var stream = await file.OpenWriteAsync();
             // The writer is disposed before the stream, so its buffered content is flushed into
             // the file before the stream closes.
-            await using var writer = new global::System.IO.StreamWriter(stream);
+            await using var writer = new StreamWriter(stream);
             await writer.WriteAsync(content);
             return file.Path.LocalPath;
         }
     }
     private sealed class WindowShell(Window owner) : IWindowShell {
         public async Task<string?> PickFolderAsync(string title) {
-            var folders = await owner.StorageProvider.OpenFolderPickerAsync(new global::Avalonia.Platform.Storage.FolderPickerOpenOptions { Title = title });
+            var folders = await owner.StorageProvider.OpenFolderPickerAsync(new FolderPickerOpenOptions { Title = title });
             return folders.Count > 0 ? folders[0].Path.LocalPath : null;
         }
         public Task CopyTextAsync(string text) => owner.Clipboard?.SetTextAsync(text) ?? Task.CompletedTask;
         public void Open(string target) {
-            try { global::System.Diagnostics.Process.Start(new global::System.Diagnostics.ProcessStartInfo(target) { UseShellExecute = true }); }
-            catch (global::System.ComponentModel.Win32Exception ex) { CaptureLog.Error("Could not open " + target, ex); }
+            try { Process.Start(new ProcessStartInfo(target) { UseShellExecute = true }); }
+            catch (Win32Exception ex) { CaptureLog.Error("Could not open " + target, ex); }
         }
     }
     private static partial class CaptureLayout {
