@@ -74,7 +74,7 @@ public static partial class AttributionParser
             }
         }
 
-        var collectorNumber = (string?)null;
+        string? collectorNumber = null;
         var isPartial = false;
         // The collector match closest to the set-code line wins.
         (double Distance, string Digits, double MidY, bool Glued)? bestMatch = null;
